@@ -1,0 +1,40 @@
+using UnityEngine;
+
+using TMPro;
+
+public class userlistref : MonoBehaviour
+{
+    // Start is called before the first frame update
+    void Start()
+    {
+
+    }
+
+    // Update is called once per frame
+    void Update()
+    {
+
+    }
+
+    public TMP_Text firstname;
+    public TMP_Text lastname;
+    public TMP_Text infos;
+
+    public int pos;
+    public mainpeople mp;
+
+    public void ondelete()
+    {
+        mp.delete(pos);
+    }
+
+    public void onclone()
+    {
+        mp.clone(pos);
+    }
+
+    public void onedit()
+    {
+        mp.edit(pos);
+    }
+}
