@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Security.Principal;
 using TMPro;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 

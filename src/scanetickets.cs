@@ -3,8 +3,6 @@ using UnityEngine.UI;
 using UnityEngine.Networking;
 using System.Collections;
 using System.Collections.Generic;
-using ZXing;
-using ZXing.QrCode;
 using System;
 using System.Linq;
 using System.Security.Cryptography;

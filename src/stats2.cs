@@ -6,24 +6,13 @@ using System;
 using TMPro;
 using UnityEngine.UI;
 using System.Security.Cryptography;
-using ZXing.QrCode.Internal;
-using Unity.VisualScripting;
 using Image = UnityEngine.UI.Image;
-using UnityEngine.UI.Extensions.ColorPicker;
 using System.Globalization;
-using QRCode;
 using static pcloud;
 using UnityEngine.SceneManagement;
-using Random = UnityEngine.Random;
 using System.Net.Mime;
-using System.Data.Odbc;
 using System.Security.Policy;
 using System.Linq;
-using ColorPicker;
-using static CashControl;
-using UnityEngine.Playables;
-using UnityEngine.TextCore;
-using UnityEngine.Windows;
 
 public class stats2 : MonoBehaviour
 {

@@ -8,7 +8,6 @@ using UnityEngine.Networking;
 using UnityEngine.UI;
 using TMPro;
 using UnityEngine.SceneManagement;
-using QRCoder;
 
 public class tools : MonoBehaviour
 {

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class mainstats : MonoBehaviour
+{
+    public static string sendsmserror = "";
+}

@@ -1,0 +1,10 @@
+using UnityEngine;
+
+public class thezoom : MonoBehaviour
+{
+    public Vector2 getcanvasxetents(Canvas canvas)
+    {
+        RectTransform rc = canvas.GetComponent<RectTransform>();
+        return rc.sizeDelta;
+    }
+}
