@@ -99,6 +99,13 @@ public class scene
         if (w[0] == "wait")
         {
             Engine.Run(int.Parse(w[1]));
+            settle();
+            return null;
+        }
+        if (w[0] == "key")
+        {
+            Engine.PressKey(Enum.Parse<KeyCode>(w[1]));
+            settle();
             return null;
         }
         if (w[0] == "ticket")
@@ -144,19 +151,27 @@ public class scene
         return v == null ? "null" : v is Dropdown.OptionData o ? o.text : v is TMP_Dropdown.OptionData to ? to.text : Convert.ToString(v, CultureInfo.InvariantCulture);
     }
 
-    // a.b.c: the object that holds c, and "c"; a segment may be a name of the scene's objects
+    // a.b.c: the object that holds c, and "c"; a segment may be a name of the scene's objects, a member of an object's components
     (object, string) resolve(string path)
     {
         string[] parts = path.Split('.');
         object target = main;
         for (int i = 0; i < parts.Length - 1; i++)
-            target = get(target, parts[i]) ?? root.GetComponentsInChildren<Transform>(true).First(x => x.gameObject.name == parts[i]).gameObject;
-        return (target, parts[parts.Length - 1]);
+            target = get(holder(target, parts[i]), parts[i]) ?? root.GetComponentsInChildren<Transform>(true).First(x => x.gameObject.name == parts[i]).gameObject;
+        string last = parts[parts.Length - 1];
+        return (holder(target, last.Split('[')[0]), last);
+    }
+
+    static object holder(object target, string name)
+    {
+        if (target is GameObject g && member(g, name) == null && g.GetType().GetMethod(name) == null)
+            return g.GetComponentsInChildren<Component>(true).FirstOrDefault(c => member(c, name) != null || c.GetType().GetMethod(name) != null) ?? target;
+        return target;
     }
 
     static MemberInfo member(object target, string name)
     {
-        return target.GetType().GetMember(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).FirstOrDefault(m => m is FieldInfo || m is PropertyInfo);
+        return target.GetType().GetMember(name.Split('[')[0], BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).FirstOrDefault(m => m is FieldInfo || m is PropertyInfo);
     }
 
     static object get(object target, string name)
