@@ -34,3 +34,17 @@ INSERT INTO eticketsnew(id,nplace,status) VALUES
  (1002,1,'9:2026-01-01 20:00:00'),
  (1003,1,'17:2026-01-01 20:00:00'),
  (1004,1,'0:2026-01-01 20:00:00');
+-- A journal row altered after it was written (its amount changed): the journal check of tools finds it.
+INSERT INTO journaux(id,owner,timestamp,ht,ttva,tva,ttc,mp,spectacle,reason) VALUES
+ (500,1,NOW() - INTERVAL 30 MINUTE,17.06,5.5,0.94,18.00,'Carte bancaire','Tartuffe','vente');
+UPDATE journaux SET md5=MD5(CONCAT_WS('|',id,timestamp,ht,ttva,tva,ttc,mp,spectacle,reason)) WHERE id=500;
+UPDATE journaux SET md5bis=MD5(CONCAT((SELECT p.md5bis FROM (SELECT md5bis FROM journaux WHERE owner=1 AND id<500 ORDER BY id DESC LIMIT 1) p),md5)) WHERE id=500;
+UPDATE journaux SET ttc=1.80 WHERE id=500;
+-- The reservation dialog: a show with one reservation (id 600) to open, and two prepaid e-tickets to scan into it.
+INSERT INTO shows(id,owner,dt,showname,room,prices,tva,normalshowprice) VALUES
+ (600,1,DATE_FORMAT(NOW() + INTERVAL 3 DAY,'%Y-%m-%d 20:30:00'),'Les Fourberies de Scapin',1,'Plein:20:0:0:0:4294967295;Réduit:15:0:0:0:4278255360;Repas:12:1:1:0:4294967295;Boisson:5:2:1:0:4294967295','5.5;20',20);
+INSERT INTO reserves(id,owner,showid,date,firstname,lastname,email,phone,types,printed,origin) VALUES
+ (600,1,600,NOW(),'Jean','Dupont','jean@mail.example','0600000001','0;2;0','1;0;1','guichet');
+INSERT INTO eticketsnew(id,nplace,status) VALUES
+ (6000000,2,'1:2026-12-01 10:00:00;1:2026-12-01 10:00:00'),
+ (6000001,1,'1:2026-12-01 10:00:00');

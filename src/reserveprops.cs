@@ -284,7 +284,12 @@ public class reserveprops : MonoBehaviour
 
 	public void moveres()
 	{
-
+		if (showdd.value > 0)
+		{
+			thereserve.showid = cloud.p_shows[ddindexs[showdd.value - 1]].id;
+			ril.refresh();
+			ril.settypes(thereserve.types);
+		}
 	}
 
 	public void onscanetickets()

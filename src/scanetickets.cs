@@ -349,7 +349,7 @@ public class scanetickets : MonoBehaviour {
                 Color32 c = Color.white;
                 uint newtarifcolor = c.r | (uint)(c.g << 8) | (uint)(c.b << 16) | 0xFF000000;
 
-                string newtarifname = "Place"+ neededPlacePrice.ToString() + ":" + neededPlacePrice.ToString() + ":0:1:"+ firsttvatypeplace.ToString() + ":" + newtarifcolor.ToString();
+                string newtarifname = "Place"+ neededPlacePrice.ToString() + ":" + neededPlacePrice.ToString() + ":0:"+ firsttvatypeplace.ToString() + ":1:" + newtarifcolor.ToString();
                 if (this.RP.cloud.p_shows[showpos].prices.Length > 0)
                 {
                     this.RP.cloud.p_shows[showpos].prices += ";";

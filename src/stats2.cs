@@ -1070,7 +1070,7 @@ public class stats2 : MonoBehaviour
                     for (int k = 0; k < contrats[cc].showids.Count; k++)
                     {
                         if (cloud.p_shows[cloud.getshowposfromid(contrats[cc].showids[k])].dt >= mondaydate
-                            && cloud.p_shows[cloud.getshowposfromid(contrats[cc].showids[k])].dt < mondaydate + new TimeSpan(6, 0, 0, 0))
+                            && cloud.p_shows[cloud.getshowposfromid(contrats[cc].showids[k])].dt < mondaydate + new TimeSpan(7, 0, 0, 0))
                             heuressemaine += contrats[cc].heurespershows[k];
                     }
 

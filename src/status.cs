@@ -1,15 +1,17 @@
-using System;
 using UnityEngine;
+using UnityEngine.UI;
 
 public class status : MonoBehaviour
 {
+    public InputField ifstatus;
+
     public void refresh(string s)
     {
-        throw new NotImplementedException();
+        ifstatus.text = s;
     }
 
     public string getui()
     {
-        throw new NotImplementedException();
+        return ifstatus.text;
     }
 }

@@ -6,14 +6,17 @@ namespace UnityEngine.UI
     public class Selectable : MonoBehaviour
     {
         internal static Selectable focused;
+        static int focusframe;
         public bool interactable = true;
 
+        // as in Unity, a field selected during a frame is focused from the next frame on
         public void Select()
         {
             focused = this;
+            focusframe = Engine.frame;
         }
 
-        public bool isFocused => focused == this;
+        public bool isFocused => focused == this && focusframe < Engine.frame;
     }
 
     public class Text : MonoBehaviour
