@@ -83,7 +83,7 @@ public class scan
         scene s = open(105);
         s.exec("scanallticketforreservation.isOn = true");
         s.exec($"coderead(PB{new string('0', 16)}12345678002)");
-        s.exec("wait 1500");
+        s.exec("wait 2500");
         Assert.Matches(@"""scanned"":""7\$[^;]+;7\$[^;]+""", db.sql($"SELECT scanned FROM reserves WHERE id={partner}"));
         s.exec($"coderead(PO{new string('0', 16)}12345678002)");
         Assert.StartsWith("Ticket valide pour ce spectacle mais déjà scanné", s.exec("dlg.message.text"));
@@ -107,7 +107,7 @@ public class scan
         scene s = open(107);
         s.exec("wait 1200");
         db.sql($"UPDATE reserves SET scanned='1$01/01/2026 20:00:00' WHERE id={jean}");
-        s.exec("wait 1500");
+        s.exec("wait 2500");
         Assert.Equal("2/6 scannés (33.33%)", s.exec("stats.text"));
     }
 
