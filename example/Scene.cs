@@ -120,9 +120,9 @@ public class scene
         {
             (object target, string method) = resolve(line.Substring(0, par).Trim());
             string args = line.Substring(par + 1, line.LastIndexOf(')') - par - 1);
-            MethodInfo m = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).First(x => x.Name == method && x.GetParameters().Length == (args.Trim().Length == 0 ? 0 : args.Split(',').Length));
-            ParameterInfo[] ps = m.GetParameters();
-            object[] values = ps.Select((p, i) => convert(args.Split(',')[i].Trim(), p.ParameterType)).ToArray();
+            string[] a = args.Trim().Length == 0 ? new string[0] : args.Split(',');
+            MethodInfo m = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).First(x => x.Name == method && x.GetParameters().Length == a.Length);
+            object[] values = m.GetParameters().Select((p, i) => convert(a[i].Trim(), p.ParameterType)).ToArray();
             object r = m.Invoke(target, values);
             if (r != null)
                 output = r.ToString();

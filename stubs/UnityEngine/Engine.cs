@@ -94,11 +94,6 @@ namespace UnityEngine
             }
         }
 
-        internal static void Enable(MonoBehaviour m)
-        {
-            Call(m, "OnEnable");
-        }
-
         // OnEnable or OnDisable on the part of the tree that changed state with g
         internal static void Toggled(GameObject g, bool on)
         {

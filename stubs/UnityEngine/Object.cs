@@ -79,7 +79,7 @@ namespace UnityEngine
             c.gameObject = this;
             components.Add(c);
             if (activeInHierarchy && c is MonoBehaviour m)
-                Engine.Enable(m);
+                Engine.Call(m, "OnEnable");
             return c;
         }
 
