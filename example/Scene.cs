@@ -123,9 +123,14 @@ public class scene
             string[] a = args.Trim().Length == 0 ? new string[0] : args.Split(',');
             MethodInfo m = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).First(x => x.Name == method && x.GetParameters().Length == a.Length);
             object[] values = m.GetParameters().Select((p, i) => convert(a[i].Trim(), p.ParameterType)).ToArray();
-            object r = m.Invoke(target, values);
-            if (r != null)
-                output = r.ToString();
+            try
+            {
+                output = m.Invoke(target, values)?.ToString();
+            }
+            catch (TargetInvocationException e)
+            {
+                Debug.LogException(e.InnerException);
+            }
         }
         else if (eq >= 0)
         {

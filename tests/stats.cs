@@ -23,9 +23,9 @@ public class stats
             + $"({o},{b},'2026-03-11 09:00:00','0;0;1','1;1;1','','web','30${pm1}$1$0;18.2${pm2}$1$0')");
     }
 
-    static string report(int o, int type, string from = "12/03/2026", string to = "13/03/2026")
+    static string report(int o, int type, string from = "12/03/2026", string to = "13/03/2026", scene s = null)
     {
-        scene s = scene.open("stats", 1, o);
+        s ??= scene.open("stats", 1, o);
         s.exec("startdatefilter.text = " + from + " 00:00:00");
         s.exec("enddatefilter.text = " + to + " 23:59:59");
         s.exec("type.value = " + type);
@@ -115,24 +115,30 @@ public class stats
     }
 
     [Fact]
-    public void contract_files_written()
+    public void contract_files_handed_to_pdf()
     {
         data(507);
         // Andromaque on the Sunday ends the week of Phèdre
         db.sql("UPDATE shows SET dt='2026-03-15 20:30:00' WHERE owner=507 AND showname='Andromaque'");
-        DateTime start = DateTime.Now.AddSeconds(-1);
-        string r = report(507, 9, to: "15/03/2026");
+        string log = Path.Combine(AppContext.BaseDirectory, "pdf.log");
+        File.Delete(log);
+        scene s = scene.open("stats", 1, 507);
+        string r = report(507, 9, to: "15/03/2026", s: s);
         Assert.Contains("Alice Martin: Nationalité non documentée", r);
-        string[] files = Directory.GetFiles(Path.GetTempPath(), "tmp*.tmp").Where(f => File.GetLastWriteTime(f) >= start).ToArray();
-        string user = files.Select(File.ReadAllText).Single(t => t.Contains("\"numss\"") && t.Contains("\"Alice\""));
-        string contract = files.Select(File.ReadAllText).Single(t => t.Contains("OBJ-A") && t.Contains("LISTECACHETETMONTANT"));
+        // a line for each contract: the user's JSON, the template, the contract's JSON
+        string[][] started = File.ReadAllLines(log).Select(l => l.Split(' ')).ToArray();
+        string[] alice = started.Single(a => File.ReadAllText(a[0]).Contains("\"Alice\""));
+        string user = File.ReadAllText(alice[0]), contract = File.ReadAllText(alice[2]);
+        Assert.EndsWith("contratcomedien.txt", alice[1]);
+        Assert.EndsWith("contratregisseur.txt", started.Single(a => File.ReadAllText(a[0]).Contains("\"Bruno\""))[1]);
         Assert.Contains("\"titre\":\"Mme\"", user);
         Assert.Contains("\"type\":0,", contract);
         Assert.Contains("\"LISTECACHETETMONTANT\":\"- 0.5 cachets de 118 euros bruts,\"", contract);
         Assert.Contains("\"TOTALHEURESPARMOIS\":\"9 heures par mois\"", contract);
         Assert.Contains(" : 9 heures\"", contract);
-        foreach (string f in files.Where(f => File.ReadAllText(f).Contains("OBJ-A") || File.ReadAllText(f).Contains("\"numss\"")))
+        foreach (string f in started.SelectMany(a => new[] { a[0], a[2] }))
             File.Delete(f);
+        Assert.EndsWith("Fait!", report(507, 1, s: s));
     }
 
     [Fact]
