@@ -160,7 +160,7 @@ public class mainscan : MonoBehaviour
         string dec = "";
         if (!pcloud.DecryptString(code, ref dec))
         {
-            if (code.Length > 2)
+            if (code.Length >= 29)
             {
                 if (code.Substring(0, 2) == "PP" || code.Substring(0, 2) == "PB" || code.Substring(0, 2) == "PR" || code.Substring(0, 2) == "PO")
                 {
@@ -188,7 +188,7 @@ public class mainscan : MonoBehaviour
                     }
                     resid = (uint)cloud.p_reserves[test].id;
                     string[] probe = cloud.p_reserves[test].printed.Split(';');
-                    if (lrang2 >= probe.Length)
+                    if (lrang2 < 0 || lrang2 >= probe.Length)
                     {
                         ohno.Play();
                         errbox("Numéro d'indice invalide pour cette réservation");
@@ -433,7 +433,7 @@ public class mainscan : MonoBehaviour
                     if (line.Length > 0)
                     {
                         string dec = "";
-                        if (pcloud.DecryptString(line, ref dec))
+                        if (pcloud.DecryptString(line, ref dec) || line[0] == 'P')  // les codes partenaires sont en clair
                         {
                             coderead(line);
                         }                        

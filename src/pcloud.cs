@@ -170,6 +170,7 @@ public class pcloud : MonoBehaviour
             }
             else if (OnSuccess != null)
                 OnSuccess(r.downloadHandler.text);
+            r.Dispose();
         }
         if (www3 != null && www3.isDone)
         {
@@ -191,6 +192,7 @@ public class pcloud : MonoBehaviour
                 else if (OnSuccess3 != null)
                     OnSuccess3(rows[0]["dirtycount"] + "*" + dirtycountshowid.ToString());
             }
+            r.Dispose();
         }
     }
 

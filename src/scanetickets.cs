@@ -184,7 +184,7 @@ public class scanetickets : MonoBehaviour {
             return;
         }
 
-        while (code.Length < 51)
+        while (code.Length >= 32 && code.Length < 51)
         {
             code = code.Substring(0,32)+" "+ code.Substring(32);
         }
@@ -657,12 +657,13 @@ public class scanetickets : MonoBehaviour {
     int sqlquerysync2(string Q, string type = "1")
     {
         string url = endpoint + "?query=" + UnityWebRequest.EscapeURL(Q);
-        UnityWebRequest www = UnityWebRequest.Get(url);
+        using UnityWebRequest www = UnityWebRequest.Get(url);
+        www.timeout = 10;
         www.SendWebRequest();
         while (!www.isDone)
         {
         }
-        if (www.isNetworkError)
+        if (www.isNetworkError || www.isHttpError)
         {
             answer = "ERR*" + www.error;
             return -1;
@@ -692,13 +693,13 @@ public class scanetickets : MonoBehaviour {
 
     void onscanok(string s)
     {
+        RP.cloud.OnError -= onscanerr;
+        RP.cloud.OnSuccess -= onscanok;
         int showpos = RP.cloud.getshowposfromid(currentshowid);
         if (showpos < 0)
         {
             return;
         }
-        RP.cloud.OnError -= onscanerr;
-        RP.cloud.OnSuccess -= onscanok;
         int respos = RP.cloud.getreserveposfromid((int)resid);
         if (respos >= 0)
         {
@@ -781,7 +782,7 @@ public class scanetickets : MonoBehaviour {
                     if (s.Length > 0)
                     {
                         string cui = "";
-                        if (pcloud.DecryptString(s, ref cui))
+                        if (pcloud.DecryptString(s, ref cui) || s[0] == '!')
                         {
                             coderead(s);
                         }

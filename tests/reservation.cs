@@ -1,4 +1,8 @@
+using System.Diagnostics;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -87,6 +91,9 @@ public class reservation
         scan(s, code("REPAS", 25, 6000020, 2), code("PLACE", 20, 6000021, 1));
         Assert.Equal("(2 etickets)\n6000020*2(25€ E REPAS)   \n<color=red>Non payé:6000021*1(20€ E PLACE)   </color>", s.exec("RP.scanetickets.lastscanokdetail.text"));
         Assert.Equal($"True {showid} False", string.Join(" ", new[] { "RP.scanetickets.validatebutton.activeSelf", "RP.scanetickets.currentshowid", "RP.okbutton.activeSelf" }.Select(s.exec)));
+        s.exec("RP.scanetickets.useexternalscanner.isOn = true");
+        s.exec($"RP.scanetickets.fromextrenalscranncer.text += {code("PLACE", 20, 6000020, 1)}\\n");
+        Assert.StartsWith("(3 etickets)", s.exec("RP.scanetickets.lastscanokdetail.text"));
     }
 
     [Fact]
@@ -124,6 +131,14 @@ public class reservation
         Assert.Equal("eTicket prépayé : code non reconnu #3", refused(code("PLACE", 20, 6000040, 2)));
         Assert.Equal("eTicket prépayé : déjà dans la liste", refused(code("PLACE", 20, 6000040, 1)));
         Assert.Equal(1, ((reservationhost)s.main).RP.scanetickets.etickets.Count);
+        // a server that never answers: the scan gives up
+        TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        typeof(scanetickets).GetField("endpoint", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(((reservationhost)s.main).RP.scanetickets, "http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/");
+        Stopwatch t = Stopwatch.StartNew();
+        Assert.Equal("eTicket prépayé : code non reconnu #3", refused(code("PLACE", 20, 6000040, 2)));
+        Assert.InRange(t.Elapsed.TotalSeconds, 0, 30);
+        silent.Stop();
     }
 
     [Fact]

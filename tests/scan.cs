@@ -98,6 +98,8 @@ public class scan
         Assert.EndsWith("Jean Dupont Plein 20€", s.exec("lastscanokdetail.text"));
         s.exec($"fromextrenalscranncer.text += {code(s, refunded, 2)}\\n");
         Assert.EndsWith(" Ticket remboursé", s.exec("lastscanokdetail.text"));
+        s.exec($"fromextrenalscranncer.text += PB{new string('0', 16)}12345678001\\n");
+        Assert.EndsWith("   Plein 20€", s.exec("lastscanokdetail.text"));
         Assert.Equal("0", s.exec("dlg.dlgresult"));
     }
 

@@ -1,6 +1,7 @@
 // Stand-in for Unity: UnityWebRequest, handing the request on to HttpClient.
 using System;
 using System.Net.Http;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace UnityEngine.Networking
@@ -10,7 +11,7 @@ namespace UnityEngine.Networking
         public string text = "";
     }
 
-    public class UnityWebRequest
+    public class UnityWebRequest : IDisposable
     {
         static HttpClient client = new HttpClient();
         string url;
@@ -21,6 +22,8 @@ namespace UnityEngine.Networking
         public bool isNetworkError;
         public bool isHttpError;
         public long responseCode;
+        // seconds; 0: none but HttpClient's own
+        public int timeout;
 
         public bool isDone => task != null && task.IsCompleted;
 
@@ -40,7 +43,8 @@ namespace UnityEngine.Networking
             {
                 try
                 {
-                    HttpResponseMessage response = await client.GetAsync(url);
+                    using CancellationTokenSource cts = timeout > 0 ? new CancellationTokenSource(timeout * 1000) : new CancellationTokenSource();
+                    HttpResponseMessage response = await client.GetAsync(url, cts.Token);
                     responseCode = (long)response.StatusCode;
                     downloadHandler.text = await response.Content.ReadAsStringAsync();
                     if (!response.IsSuccessStatusCode)
@@ -55,6 +59,11 @@ namespace UnityEngine.Networking
                     error = e.Message;
                 }
             });
+        }
+
+        // Unity frees the request's native buffers here; this one holds none
+        public void Dispose()
+        {
         }
     }
 }
