@@ -105,6 +105,7 @@ public class mainpeople : MonoBehaviour
     {
         cloud.OnSuccess -= onchangesuccess;
         cloud.OnError -= onchangeerror;
+        up.dlg.errbox("Echec " + s);
     }
 
     void onchangesuccess(string s)

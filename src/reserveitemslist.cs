@@ -30,6 +30,7 @@ public class reserveitemslist : MonoBehaviour
         for (int p = 0; p < tarifs.Length; p++)
         {
             string[] fields = tarifs[p].Split(':');
+            if (fields.Length < 4) continue;
             GameObject g = Instantiate(itemmodel, rp.container.transform);
             g.SetActive(true);
             reseveitemref r = g.GetComponentInChildren<reseveitemref>();
@@ -38,7 +39,7 @@ public class reserveitemslist : MonoBehaviour
             r.type = p;
             int.TryParse(fields[2], out r.tickettype);
             uint color = 0;
-            uint.TryParse(fields[5], out color);
+            if (fields.Length > 5) uint.TryParse(fields[5], out color);
             r.background.color = new Color((color & 0xFF) / 255f, ((color >> 8) & 0xFF) / 255f, ((color >> 16) & 0xFF) / 255f);
             r.ifnumber.text = "0";
             rows.Add(r);

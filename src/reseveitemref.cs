@@ -31,7 +31,7 @@ public class reseveitemref : MonoBehaviour
 		uint i = 0;
 		string txt = ifnumber.text;
 		uint.TryParse(txt, out i);
-		if (i+1<maxnumber)
+		if (i<maxnumber)
 		{
 			i = i+1;
 			ifnumber.text = i.ToString();
@@ -60,6 +60,7 @@ public class reseveitemref : MonoBehaviour
 		if (i>=maxnumber)
 		{
 			ifnumber.text = maxnumber.ToString();
+			total.text = (price * maxnumber).ToString()+"€";
 		}
 		else
 		{

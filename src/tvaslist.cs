@@ -33,7 +33,7 @@ public class tvaslist : MonoBehaviour
         if (s.Length > pos)
         {
             List<string> li = s.ToList();
-            li[pos] = v;
+            li[pos] = v + li[pos].Substring(li[pos].Split(':')[0].Length);
             s = li.ToArray();
             string s2 = string.Join(';', s);
             if (saves != s2)

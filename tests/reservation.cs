@@ -65,6 +65,16 @@ public class reservation
     }
 
     [Fact]
+    public void four_field_tariffs_and_count_typed_past_the_maximum()
+    {
+        scene s = open(580, reserve(580, $"Plein:20:0:0;Réduit:15:0:0:0:{W};", "0;1", "1;1", out _));
+        Assert.Equal("Plein 1|Réduit 1", string.Join("|", ((reservationhost)s.main).rows.Select(r => $"{r.name.text} {r.ifnumber.text}")));
+        s.exec("rows[1].ifnumber.text = 150");
+        s.exec("rows[1].onnumberchange()");
+        Assert.Equal("99 1485€", s.exec("rows[1].ifnumber.text") + " " + s.exec("rows[1].total.text"));
+    }
+
+    [Fact]
     public void ok_keeps_printed_flags_cancel_and_move()
     {
         int id = reserve(601, $"Plein:20:0:0:0:{W};Réduit:15:0:0:0:{W};Repas:12:1:1:0:{W}", "0;2;0", "5;7;0", out _);
