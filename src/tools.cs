@@ -118,15 +118,17 @@ public class tools : MonoBehaviour
     {
         results.text = "En cours...";
 
-        cloud.OnSuccess += ongrook;
-        cloud.OnError += ongroerr;
         getroomsok = 0;
         yield return new WaitUntil(() => cloud.getrooms(login.loginowner, true) >= 0);
+        cloud.OnSuccess += ongrook;
+        cloud.OnError += ongroerr;
         yield return new WaitUntil(() => getroomsok != 0);
         if (getroomsok < 0)
         {
             results.text = "Erreur à la récupération de la liste des salles";
             Debug.LogError("Erreur à la récupération de la liste des salles");
+            doitbutton.SetActive(true);
+            stopbutton.SetActive(false);
             yield break;
         }
 
@@ -139,6 +141,8 @@ public class tools : MonoBehaviour
         {
             results.text = "Erreur à la récupération de la liste des spectacles";
             Debug.LogError("Erreur à la récupération de la liste des spectacles");
+            doitbutton.SetActive(true);
+            stopbutton.SetActive(false);
             yield break;
         }
 
@@ -175,8 +179,8 @@ public class tools : MonoBehaviour
                     if (cloud.p_journaux[i].computedmd5 == cloud.p_journaux[i].md5 && cloud.p_journaux[i].computedmd5bis == cloud.p_journaux[i].md5bis)
                         ok++;
                 }
-                results.text += "\n" + (cloud.p_journaux.Count - 1).ToString() + " élément analysés, " + (cloud.p_journaux.Count - 1 - ok).ToString() + " éléments corrompus";
-                if (ok == cloud.p_journaux.Count - 1)
+                results.text += "\n" + (Math.Max(cloud.p_journaux.Count, 1) - 1).ToString() + " élément analysés, " + (Math.Max(cloud.p_journaux.Count, 1) - 1 - ok).ToString() + " éléments corrompus";
+                if (ok == Math.Max(cloud.p_journaux.Count, 1) - 1)
                 {
                     results.text += "\n<color=#008000ff>Vérification réalisée avec succès, intégrité de la liste des transactions confirmée</color>";
                 }
@@ -185,8 +189,6 @@ public class tools : MonoBehaviour
                 break;
             case 1:
                 results.text += "\nVérification des doublons dans les réservations...";
-                cloud.OnSuccess += ongrok;
-                cloud.OnError += ongrerr;
                 getrok = 0;
                 string showids = "";
                 for (int i = 0; i < cloud.p_shows.Count; i++)
@@ -199,8 +201,11 @@ public class tools : MonoBehaviour
                     }
                 }
                 int ndbl = 0;
+                cloud.p_reserves.Clear();
                 if (showids.Length > 0)
                 {
+                    cloud.OnSuccess += ongrok;
+                    cloud.OnError += ongrerr;
                     yield return new WaitUntil(() => cloud.getreserves2(showids, login.loginowner, true) >= 0);
                     yield return new WaitUntil(() => getrok != 0 || pleasestop);
                     if (pleasestop)
@@ -302,7 +307,8 @@ public class tools : MonoBehaviour
                         for (int t = 0; t < t1.Length; t++)
                         {
                             int p = -1;
-                            int.TryParse(t1[t], out p);
+                            if (!int.TryParse(t1[t], out p) && cloud.p_reserves[i].types != "")
+                                p = -1;
                             if (p < 0 || p >= p1.Length)
                             {
                                 results.text += "<color=#ff0000ff>Erreur de référence au tarif #" + p.ToString() + "pour le spectacle:" + id.ToString() + " id resa:" + cloud.p_reserves[i].id.ToString() + "</color>\r\n";

@@ -1,3 +1,4 @@
+using UnityEngine;
 using Xunit;
 
 public class tools
@@ -30,6 +31,39 @@ public class tools
         Assert.Contains("2 élément analysés, 0 éléments corrompus\n<color=#008000ff>Vérification réalisée avec succès", check(510, 0));
         db.sql("UPDATE journaux SET ttc=12.5 WHERE owner=510 AND ttc=12");
         Assert.Contains("2 élément analysés, 1 éléments corrompus\n<color=#800000ff>Echec de la vérification", check(510, 0));
+    }
+
+    [Fact]
+    public void stop_then_start_again_finds_the_duplicates()
+    {
+        Assert.Contains("0 élément analysés, 0 éléments corrompus\n<color=#008000ff>", check(db.owner(571), 0));
+        int a = show(571, db.insert("INSERT INTO rooms(owner,shortname) VALUES (571,'GS')"));
+        db.sql($"INSERT INTO reserves(owner,showid,firstname,types,origin) VALUES (571,{a},'Paul','0','web'),(571,{a},'Paul','0','web')");
+        scene s = scene.open("tools", 1, 571);
+        dynamic m = s.main;
+        m.doit();
+        Engine.RunUntil(() => m.results.text.Contains("journal"), 5000);
+        s.cloud.gameObject.SetActive(false); // the journal's answer comes after the stop and the new start
+        m.stop();
+        Engine.Run(50);
+        m.type.value = 1;
+        m.doit();
+        Engine.Run(50);
+        s.cloud.gameObject.SetActive(true);
+        s.settle();
+        Assert.Contains("Paul  Phèdre GS", s.exec("results.text"));
+    }
+
+    [Fact]
+    public void request_error_gives_the_start_button_back()
+    {
+        scene s = scene.open("tools", 1, db.owner(570));
+        s.cloud.OnSuccess += x => s.cloud.endpoint = "http://127.0.0.1:9/";
+        foreach (string list in new[] { "spectacles", "salles" })
+        {
+            s.exec("doit()");
+            Assert.Equal("Erreur à la récupération de la liste des " + list + " True", s.exec("results.text") + " " + s.exec("doitbutton.activeSelf"));
+        }
     }
 
     [Fact]
