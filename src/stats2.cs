@@ -195,6 +195,9 @@ public class stats2 : MonoBehaviour
             }
             catch (Exception e)
             {
+                results.text = "Date de début invalide";
+                inrefresh = false;
+                yield break;
             }
         DateTime enddate = DateTime.MaxValue;
         if (enddatefilter.text.Length > 0)
@@ -204,6 +207,9 @@ public class stats2 : MonoBehaviour
             }
             catch (Exception e)
             {
+                results.text = "Date de fin invalide";
+                inrefresh = false;
+                yield break;
             }
         results.text = "En cours...";
 
@@ -353,6 +359,11 @@ public class stats2 : MonoBehaviour
             }
             else
             {
+                DateTime[] dates = cloud.p_reserves.Select(r => r.date).DefaultIfEmpty(DateTime.Now).ToArray();
+                if (startdate == DateTime.MinValue)
+                    endcountdate = (startcountdate = dates.Min().Date) + new TimeSpan(23, 59, 59);
+                if (enddate == DateTime.MaxValue)
+                    enddate = dates.Max().AddSeconds(1);
 
                 while (startcountdate < enddate)
                 {
@@ -459,6 +470,7 @@ public class stats2 : MonoBehaviour
                     if (getresok < 0)
                     {
                         Debug.LogError("Erreur à la récupération de la liste des réservations");
+                        showids = "";
                         break;
                     }
                    
@@ -1036,9 +1048,8 @@ public class stats2 : MonoBehaviour
                 {
                     tt.LISTELIEUXREPRESENTATION += cloud.p_rooms[roomposs].name + " " + cloud.p_rooms[roomposs].postaladdress;
                 }
-                tt.LISTELIEUXREPRESENTATION = "";
 
-                List<string> __roomsnames = new List<string>();
+                List<string> __roomsnames = new List<string> { tt.LISTELIEUXREPRESENTATION };
                
 
 
@@ -1086,6 +1097,7 @@ public class stats2 : MonoBehaviour
               
                 for (j = 1; j < contrats[cc].showids.Count; j++)
                 {
+                    showpos = cloud.getshowposfromid(contrats[cc].showids[j]);
                     roomposs = cloud.getroomposfromid(cloud.p_shows[showpos].room);
                     if (roomposs >= 0)
                     {
@@ -1098,7 +1110,6 @@ public class stats2 : MonoBehaviour
                         }
 
                     }
-                    showpos = cloud.getshowposfromid(contrats[cc].showids[j]);
                     string internalid = "- " + cloud.p_shows[showpos].showname + "  (n° d’objet :" + cloud.p_shows[showpos].internalid + ")";
                     bool alreadyhere = false;
                     if (__internalids.Contains(internalid))
@@ -1325,7 +1336,7 @@ public class stats2 : MonoBehaviour
 
         for (i = 0; i < tvaval.Count; i++)
         {
-            if (tvaamount[i] > 0)
+            if (tvaprix[i] > 0)
             {
                 montantttc += tvaprix[i];
                 

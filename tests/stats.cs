@@ -105,6 +105,16 @@ public class stats
     }
 
     [Fact]
+    public void sales_per_day_without_dates_from_first_to_last_sale()
+    {
+        data(560);
+        scene s = scene.open("stats", 1, 560);
+        foreach (string a in new[] { "startdatefilter.text = ", "enddatefilter.text = ", "type.value = 7", "refresh()", "wait 1500" })
+            s.exec(a);
+        Assert.EndsWith("Nb places=2</color>\n<color=blue>Total:  Montant TTC=108.4, Nb places=4</color>", s.exec("results.text"));
+    }
+
+    [Fact]
     public void staff_hours_and_cachets()
     {
         data(506);
@@ -139,6 +149,23 @@ public class stats
         foreach (string f in started.SelectMany(a => new[] { a[0], a[2] }))
             File.Delete(f);
         Assert.EndsWith("Fait!", report(507, 1, s: s));
+    }
+
+    [Fact]
+    public void contract_lists_each_venue_once()
+    {
+        data(561);
+        int room = db.insert("INSERT INTO rooms(owner,shortname,name,postaladdress,capacity) VALUES (561,'PS','Petite salle','2 rue Haute',40)");
+        db.sql($"UPDATE shows SET room={room} WHERE owner=561 AND showname='Andromaque'");
+        string log = Path.Combine(AppContext.BaseDirectory, "pdf.log");
+        File.Delete(log);
+        report(561, 9);
+        string[][] started = File.ReadAllLines(log).Select(l => l.Split(' ')).ToArray();
+        string[] contracts = started.Select(a => File.ReadAllText(a[2])).ToArray();
+        foreach (string f in started.SelectMany(a => new[] { a[0], a[2] }))
+            File.Delete(f);
+        Assert.Contains(contracts, c => c.Contains("\"LISTELIEUXREPRESENTATION\":\"Grande salle \\r\\nPetite salle 2 rue Haute\""));
+        Assert.Contains(contracts, c => c.Contains("\"LISTELIEUXREPRESENTATION\":\"Grande salle \""));
     }
 
     [Fact]
