@@ -361,7 +361,10 @@ public class stats2 : MonoBehaviour
             {
                 DateTime[] dates = cloud.p_reserves.Select(r => r.date).DefaultIfEmpty(DateTime.Now).ToArray();
                 if (startdate == DateTime.MinValue)
-                    endcountdate = (startcountdate = dates.Min().Date) + new TimeSpan(23, 59, 59);
+                {
+                    startcountdate = dates.Min().Date;
+                    endcountdate = startcountdate + new TimeSpan(23, 59, 59);
+                }
                 if (enddate == DateTime.MaxValue)
                     enddate = dates.Max().AddSeconds(1);
 
