@@ -179,8 +179,9 @@ public class tools : MonoBehaviour
                     if (cloud.p_journaux[i].computedmd5 == cloud.p_journaux[i].md5 && cloud.p_journaux[i].computedmd5bis == cloud.p_journaux[i].md5bis)
                         ok++;
                 }
-                results.text += "\n" + (Math.Max(cloud.p_journaux.Count, 1) - 1).ToString() + " élément analysés, " + (Math.Max(cloud.p_journaux.Count, 1) - 1 - ok).ToString() + " éléments corrompus";
-                if (ok == Math.Max(cloud.p_journaux.Count, 1) - 1)
+                int analysed = Math.Max(cloud.p_journaux.Count - 1, 0);
+                results.text += "\n" + analysed.ToString() + " élément analysés, " + (analysed - ok).ToString() + " éléments corrompus";
+                if (ok == analysed)
                 {
                     results.text += "\n<color=#008000ff>Vérification réalisée avec succès, intégrité de la liste des transactions confirmée</color>";
                 }
