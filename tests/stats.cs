@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using UnityEngine;
 using Xunit;
 
 public class stats
@@ -128,44 +129,32 @@ public class stats
     public void contract_files_handed_to_pdf()
     {
         data(507);
-        // Andromaque on the Sunday ends the week of Phèdre
-        db.sql("UPDATE shows SET dt='2026-03-15 20:30:00' WHERE owner=507 AND showname='Andromaque'");
+        // Andromaque on the Sunday ends the week of Phèdre, in another room
+        int room = db.insert("INSERT INTO rooms(owner,shortname,name,postaladdress,capacity) VALUES (507,'PS','Petite salle','2 rue Haute',40)");
+        db.sql($"UPDATE shows SET dt='2026-03-15 20:30:00',room={room} WHERE owner=507 AND showname='Andromaque'");
         string log = Path.Combine(AppContext.BaseDirectory, "pdf.log");
         File.Delete(log);
         scene s = scene.open("stats", 1, 507);
         string r = report(507, 9, to: "15/03/2026", s: s);
         Assert.Contains("Alice Martin: Nationalité non documentée", r);
         // a line for each contract: the user's JSON, the template, the contract's JSON
+        Engine.RunUntil(() => File.Exists(log) && File.ReadAllLines(log).Length == 2, 5000);
         string[][] started = File.ReadAllLines(log).Select(l => l.Split(' ')).ToArray();
         string[] alice = started.Single(a => File.ReadAllText(a[0]).Contains("\"Alice\""));
         string user = File.ReadAllText(alice[0]), contract = File.ReadAllText(alice[2]);
         Assert.EndsWith("contratcomedien.txt", alice[1]);
-        Assert.EndsWith("contratregisseur.txt", started.Single(a => File.ReadAllText(a[0]).Contains("\"Bruno\""))[1]);
+        string[] bruno = started.Single(a => File.ReadAllText(a[0]).Contains("\"Bruno\""));
+        Assert.EndsWith("contratregisseur.txt", bruno[1]);
+        Assert.Contains("\"LISTELIEUXREPRESENTATION\":\"Grande salle \"", File.ReadAllText(bruno[2]));
         Assert.Contains("\"titre\":\"Mme\"", user);
         Assert.Contains("\"type\":0,", contract);
         Assert.Contains("\"LISTECACHETETMONTANT\":\"- 0.5 cachets de 118 euros bruts,\"", contract);
         Assert.Contains("\"TOTALHEURESPARMOIS\":\"9 heures par mois\"", contract);
         Assert.Contains(" : 9 heures\"", contract);
+        Assert.Contains("\"LISTELIEUXREPRESENTATION\":\"Grande salle \\r\\nPetite salle 2 rue Haute\"", contract);
         foreach (string f in started.SelectMany(a => new[] { a[0], a[2] }))
             File.Delete(f);
         Assert.EndsWith("Fait!", report(507, 1, s: s));
-    }
-
-    [Fact]
-    public void contract_lists_each_venue_once()
-    {
-        data(561);
-        int room = db.insert("INSERT INTO rooms(owner,shortname,name,postaladdress,capacity) VALUES (561,'PS','Petite salle','2 rue Haute',40)");
-        db.sql($"UPDATE shows SET room={room} WHERE owner=561 AND showname='Andromaque'");
-        string log = Path.Combine(AppContext.BaseDirectory, "pdf.log");
-        File.Delete(log);
-        report(561, 9);
-        string[][] started = File.ReadAllLines(log).Select(l => l.Split(' ')).ToArray();
-        string[] contracts = started.Select(a => File.ReadAllText(a[2])).ToArray();
-        foreach (string f in started.SelectMany(a => new[] { a[0], a[2] }))
-            File.Delete(f);
-        Assert.Contains(contracts, c => c.Contains("\"LISTELIEUXREPRESENTATION\":\"Grande salle \\r\\nPetite salle 2 rue Haute\""));
-        Assert.Contains(contracts, c => c.Contains("\"LISTELIEUXREPRESENTATION\":\"Grande salle \""));
     }
 
     [Fact]
