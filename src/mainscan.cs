@@ -22,7 +22,7 @@ public class mainscan : MonoBehaviour
     bool pleaseplay;
     int pleaseplaytime;
     bool pleasesettorch;
-    int pleasesettorchetime;
+    int pleasesettorchtime;
     bool settorchstat;
     public AudioSource yes;
     public AudioSource ohno;
@@ -164,8 +164,7 @@ public class mainscan : MonoBehaviour
             {
                 if (code.Substring(0, 2) == "PP" || code.Substring(0, 2) == "PB" || code.Substring(0, 2) == "PR" || code.Substring(0, 2) == "PO")
                 {
-                    string lid = "";
-                    lid = code.Substring(18, 8);
+                    string lid = code.Substring(18, 8);
                     string lrang = code.Substring(26, 3);
                     int lresid = -1;
                     int lrang2 = -1;
@@ -173,48 +172,48 @@ public class mainscan : MonoBehaviour
                     int.TryParse(lrang, out lrang2);
                     lrang2--; // retirer le sécurity pour avoir le rang
                     rang = (uint)lrang2;
-                    int test;
+                    int respos;
                     string compare = "(TREF=" + lresid.ToString() + ")";
-                    for (test = 0; test < cloud.p_reserves.Count; test++)
+                    for (respos = 0; respos < cloud.p_reserves.Count; respos++)
                     {
-                        if (cloud.p_reserves[test].origin.IndexOf(compare) >= 0)
+                        if (cloud.p_reserves[respos].origin.IndexOf(compare) >= 0)
                             break;
                     }
-                    if (test == cloud.p_reserves.Count)
+                    if (respos == cloud.p_reserves.Count)
                     {
                         badshow.Play();
                         errbox("Réservation introuvable pour le spectacle sélectionné");
                         goto fin;
                     }
-                    resid = (uint)cloud.p_reserves[test].id;
-                    string[] probe = cloud.p_reserves[test].printed.Split(';');
-                    if (lrang2 < 0 || lrang2 >= probe.Length)
+                    resid = (uint)cloud.p_reserves[respos].id;
+                    string[] printed = cloud.p_reserves[respos].printed.Split(';');
+                    if (lrang2 < 0 || lrang2 >= printed.Length)
                     {
                         ohno.Play();
                         errbox("Numéro d'indice invalide pour cette réservation");
                         goto fin;
                     }
                     // contrôler remboursé ?
-                    string[] refprinted = cloud.p_reserves[test].refunded.Split(';');
-                    bool refunded1 = false;
-                    if (refprinted.Length > lrang2)
+                    string[] refundedflags = cloud.p_reserves[respos].refunded.Split(';');
+                    bool isrefunded = false;
+                    if (refundedflags.Length > lrang2)
                     {
-                        if (refprinted[lrang2] == "1")
-                            refunded1 = true;
+                        if (refundedflags[lrang2] == "1")
+                            isrefunded = true;
                     }
-                    if (refunded1)
+                    if (isrefunded)
                     {
                         refunded.Play();
                         errbox("Ticket remboursé");                        
                         goto fin;
                     }
 
-                    List<string> printed = cloud.p_reserves[test].scanned.Split(';').ToList();
-                    while (printed.Count < probe.Length)
-                        printed.Add("");
-                    if (printed[lrang2].Length > 0)
+                    List<string> scanned = cloud.p_reserves[respos].scanned.Split(';').ToList();
+                    while (scanned.Count < printed.Length)
+                        scanned.Add("");
+                    if (scanned[lrang2].Length > 0)
                     {
-                        string[] quisca = printed[(int)rang].Split('$');
+                        string[] quisca = scanned[(int)rang].Split('$');
                         int userid = -1;
                         int.TryParse(quisca[0], out userid);
                         int useridpos = cloud.getuserposfromid(userid);
@@ -233,18 +232,18 @@ public class mainscan : MonoBehaviour
 
                     if (scanallticketforreservation.isOn)
                     {
-                        for (int i = 0; i < printed.Count; i++)
+                        for (int i = 0; i < scanned.Count; i++)
                         {
-                            if (printed[i].Length == 0)
-                                printed[i] = login.loginid.ToString() + "$" + System.DateTime.Now.ToString(new CultureInfo("FR-fr"));
+                            if (scanned[i].Length == 0)
+                                scanned[i] = login.loginid.ToString() + "$" + System.DateTime.Now.ToString(new CultureInfo("FR-fr"));
                         }
                     }
                     else
-                        printed[(int)rang] = login.loginid.ToString() + "$" + System.DateTime.Now.ToString(new CultureInfo("FR-fr"));
+                        scanned[(int)rang] = login.loginid.ToString() + "$" + System.DateTime.Now.ToString(new CultureInfo("FR-fr"));
 
                     cloud.OnError += onscanerr;
                     cloud.OnSuccess += onscanok;
-                    if (cloud.scanned(login.loginid, (int)resid, string.Join(';', printed),currentshowid,login.loginowner) < 0)
+                    if (cloud.scanned(login.loginid, (int)resid, string.Join(';', scanned),currentshowid,login.loginowner) < 0)
                     {
                         errbox("Erreur dans cloud.scanned");
                         ohno.Play();
@@ -279,20 +278,20 @@ public class mainscan : MonoBehaviour
             else
             {
                 rang--;
-                int test;
-                for (test = 0; test < cloud.p_reserves.Count; test++)
+                int respos;
+                for (respos = 0; respos < cloud.p_reserves.Count; respos++)
                 {
-                    if (cloud.p_reserves[test].id == resid)
+                    if (cloud.p_reserves[respos].id == resid)
                         break;
                 }
-                if (test == cloud.p_reserves.Count)
+                if (respos == cloud.p_reserves.Count)
                 {
                     badshow.Play();
                     errbox("Réservation introuvable pour le spectacle sélectionné");
                     goto fin;
                 }
-                string[] probe = cloud.p_reserves[test].printed.Split(';');
-                if (rang >= probe.Length)
+                string[] printed = cloud.p_reserves[respos].printed.Split(';');
+                if (rang >= printed.Length)
                 {
                     ohno.Play();
                     errbox("Numéro d'indice invalide pour cette réservation");
@@ -300,10 +299,10 @@ public class mainscan : MonoBehaviour
                 }
 
                 // contrôler remboursé ?
-                string[] refprinted = cloud.p_reserves[test].refunded.Split(';');
-                if (refprinted.Length > rang)
+                string[] refundedflags = cloud.p_reserves[respos].refunded.Split(';');
+                if (refundedflags.Length > rang)
                 {
-                    if (refprinted[rang] == "1")
+                    if (refundedflags[rang] == "1")
                     {
                         refunded.Play();
                         errbox("Ticket remboursé");
@@ -311,12 +310,12 @@ public class mainscan : MonoBehaviour
                     }
                 }
 
-                List<string> printed = cloud.p_reserves[test].scanned.Split(';').ToList();
-                while (printed.Count < probe.Length)
-                    printed.Add("");
-                if (printed[(int)rang].Length > 0)
+                List<string> scanned = cloud.p_reserves[respos].scanned.Split(';').ToList();
+                while (scanned.Count < printed.Length)
+                    scanned.Add("");
+                if (scanned[(int)rang].Length > 0)
                 {
-                    string[] quisca = printed[(int)rang].Split('$');
+                    string[] quisca = scanned[(int)rang].Split('$');
                     int userid = -1;
                     int.TryParse(quisca[0], out userid);
                     int useridpos = cloud.getuserposfromid(userid);
@@ -332,10 +331,10 @@ public class mainscan : MonoBehaviour
                     }
                     goto fin;
                 }
-                printed[(int)rang] = login.loginid.ToString() + "$" + System.DateTime.Now.ToString(new CultureInfo("FR-fr"));
+                scanned[(int)rang] = login.loginid.ToString() + "$" + System.DateTime.Now.ToString(new CultureInfo("FR-fr"));
                 cloud.OnError += onscanerr;
                 cloud.OnSuccess += onscanok;
-                if (cloud.scanned(login.loginid, (int)resid, string.Join(';', printed), currentshowid, login.loginowner) < 0)
+                if (cloud.scanned(login.loginid, (int)resid, string.Join(';', scanned), currentshowid, login.loginowner) < 0)
                 {
                     errbox("Erreur dans cloud.scanned");
                     ohno.Play();
@@ -362,7 +361,7 @@ public class mainscan : MonoBehaviour
         cloud.OnSuccess -= onscanok;
         ohno.Play();
         settorchstat = lasttorchstat;
-        pleasesettorchetime = System.Environment.TickCount + 500;
+        pleasesettorchtime = System.Environment.TickCount + 500;
         pleasesettorch = true;
         errbox("Erreur dans onscanerr: " + s);
     }
@@ -397,7 +396,7 @@ public class mainscan : MonoBehaviour
         }
         yes.Play();
         settorchstat = lasttorchstat;
-        pleasesettorchetime = System.Environment.TickCount + 500;
+        pleasesettorchtime = System.Environment.TickCount + 500;
         pleasesettorch = true;
     }
 
@@ -449,7 +448,7 @@ public class mainscan : MonoBehaviour
         }
         if (pleasesettorch)
         {
-            if (pleasesettorchetime < System.Environment.TickCount)
+            if (pleasesettorchtime < System.Environment.TickCount)
             {
                 pleasesettorch = false;
                 dcc.setTorch(settorchstat);
@@ -466,7 +465,7 @@ public class mainscan : MonoBehaviour
                     pleaseplay = false;
                     qdt.Play();
                     settorchstat = lasttorchstat;
-                    pleasesettorchetime = System.Environment.TickCount + 500;
+                    pleasesettorchtime = System.Environment.TickCount + 500;
                     pleasesettorch = true;
                 }
             }
@@ -575,12 +574,12 @@ public class mainscan : MonoBehaviour
             }
         }
 
-        float per = total == 0 ? 0 : (float)nscanned / (float)total;
+        float per = total == 0 ? 0 : (float)nscanned / total;
         per *= 100;
         stats.text = nscanned.ToString() + "/" + total.ToString() + " scannés (" + per.ToString("0.00") + "%)";
         qdt.Play();
         settorchstat = lasttorchstat;
-        pleasesettorchetime = System.Environment.TickCount + 500;
+        pleasesettorchtime = System.Environment.TickCount + 500;
         pleasesettorch = true;
     }
 
@@ -652,10 +651,9 @@ public class mainscan : MonoBehaviour
                 {
                     showdd.options[i].text = s2;
                     showdd.options[i + 1].text = s1;
-                    int grr1 = ddindexs[i];
-                    int grr2 = ddindexs[i + 1];
-                    ddindexs[i] = grr2;
-                    ddindexs[i + 1] = grr1;
+                    int buf = ddindexs[i];
+                    ddindexs[i] = ddindexs[i + 1];
+                    ddindexs[i + 1] = buf;
                     goto retry;
                 }
             }
