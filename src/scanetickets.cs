@@ -28,7 +28,7 @@ public class scanetickets : MonoBehaviour {
         public int reserverepaspropspos;
         public int reserveboissonpropspos;
 
-        public string[] maustatus;
+        public string[] status;
     }
     public List<oneeticket> etickets = new List<oneeticket>();
 
@@ -50,15 +50,15 @@ public class scanetickets : MonoBehaviour {
     int numticketadded;
     int numticket;
     int updateshowret;
-    int phase2result;
-    int phase2rang;
+    int statusresult;
+    int statusrang;
     string answer;
 
     string endpoint;
     bool pleaseplay;
     int pleaseplaytime;
     bool pleasesettorch;
-    int pleasesettorchetime;
+    int pleasesettorchtime;
     bool settorchstat;
 
     public AudioSource yes, ohno;
@@ -255,8 +255,6 @@ public class scanetickets : MonoBehaviour {
             }
             double diffToPlaceBase = sp - 14;
             double neededPlacePrice = 0;
-            double neededRepasPrice = 0;
-            double neededTarifBoissonPrice = 0;
             double repasPrice = 0;
             double boissonsPrice = 0;
             string boissonTarifname = "";
@@ -265,7 +263,6 @@ public class scanetickets : MonoBehaviour {
             {
                 neededPlacePrice = 11 + diffToPlaceBase;
                 repasPrice = this.etickets[i].price - 11;
-                neededRepasPrice = repasPrice;
                 et.placeprice = neededPlacePrice;
                 et.repasprice = repasPrice;
             }
@@ -273,9 +270,7 @@ public class scanetickets : MonoBehaviour {
             {
                 neededPlacePrice = 11 + diffToPlaceBase;
                 repasPrice = this.etickets[i].price - 16;
-                neededRepasPrice = repasPrice;
                 boissonsPrice = 5;
-                neededTarifBoissonPrice = boissonsPrice;
                 et.placeprice = neededPlacePrice;
                 et.repasprice = repasPrice;
                 et.boissonprice = boissonsPrice;
@@ -285,9 +280,7 @@ public class scanetickets : MonoBehaviour {
             {
                 neededPlacePrice = 11 + diffToPlaceBase;
                 repasPrice = this.etickets[i].price - 16;
-                neededRepasPrice = repasPrice;
                 boissonsPrice = 5;
-                neededTarifBoissonPrice = boissonsPrice;
                 et.placeprice = neededPlacePrice;
                 et.repasprice = repasPrice;
                 et.boissonprice = boissonsPrice;
@@ -384,7 +377,7 @@ public class scanetickets : MonoBehaviour {
                         double.TryParse(s[1].Replace(',', '.'), NumberStyles.Any
                             , CultureInfo.InvariantCulture
         , out dTarifprice);
-                        if (dTarifprice == neededRepasPrice && s[2] == "1")
+                        if (dTarifprice == repasPrice && s[2] == "1")
                         {
                             //ok
                             break;
@@ -396,7 +389,7 @@ public class scanetickets : MonoBehaviour {
                     Color32 c = Color.white;
                     uint newtarifcolor = c.r | (uint)(c.g << 8) | (uint)(c.b << 16) | 0xFF000000;
 
-                    string newtarifname = "Repas" + neededRepasPrice.ToString() + ":" + neededRepasPrice.ToString() + ":1:" + 
+                    string newtarifname = "Repas" + repasPrice.ToString() + ":" + repasPrice.ToString() + ":1:" + 
                         firsttvatyperepas.ToString() + ":0:" + newtarifcolor.ToString();
                     if (this.RP.cloud.p_shows[showpos].prices.Length > 0)
                     {
@@ -433,7 +426,7 @@ public class scanetickets : MonoBehaviour {
                         double.TryParse(s[1].Replace(',', '.'), NumberStyles.Any
                             , CultureInfo.InvariantCulture
         , out dTarifprice);
-                        if (dTarifprice == neededTarifBoissonPrice && s[2] == "2" && s[0] == "Boisson"+ boissonTarifname)
+                        if (dTarifprice == boissonsPrice && s[2] == "2" && s[0] == "Boisson"+ boissonTarifname)
                         {
                             //ok
                             break;
@@ -445,7 +438,7 @@ public class scanetickets : MonoBehaviour {
                     Color32 c = Color.white;
                     uint newtarifcolor = c.r | (uint)(c.g << 8) | (uint)(c.b << 16) | 0xFF000000;
 
-                    string newtarifname = "Boisson"+boissonTarifname+":" + neededTarifBoissonPrice.ToString() + ":2:" + 
+                    string newtarifname = "Boisson"+boissonTarifname+":" + boissonsPrice.ToString() + ":2:" + 
                         firsttvatypeboissons.ToString() + ":0:" + newtarifcolor.ToString();
                     if (this.RP.cloud.p_shows[showpos].prices.Length > 0)
                     {
@@ -562,16 +555,15 @@ public class scanetickets : MonoBehaviour {
         uint.TryParse(ssn, out et.sn);
         double.TryParse(sprice.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out et.price);
         uint.TryParse(srang, out et.rang);
-        string f = formule;
-        while (f.Length > 0 && f[f.Length - 1] == ' ')
+        while (formule.Length > 0 && formule[formule.Length - 1] == ' ')
         {
-            f = f.Substring(0, f.Length - 1);
+            formule = formule.Substring(0, formule.Length - 1);
         }
-        et.formule = f;
+        et.formule = formule;
         et.type = type;
         et.payd = (st & 1) != 0;
         et.dt = System.DateTime.ParseExact(sdate + " " + stime, "yyyyMMdd HHmmss", CultureInfo.InvariantCulture);
-        et.maustatus = status;
+        et.status = status;
         int i;
         for (i = 0; i < etickets.Count; i++)
         {
@@ -608,8 +600,8 @@ public class scanetickets : MonoBehaviour {
     {
         string Q = "select * from eticketsnew where id=" + id.ToString();
         sqlquerysync2(Q, "1");
-        phase2rang = rang;
-        phase2result = 0;
+        statusrang = rang;
+        statusresult = 0;
         if (answer.Length > 3 && answer.Substring(0, 3) == "OK*")
         {
             string[] rows = answer.Substring(3).Split(new string[] { "},{" }, StringSplitOptions.None);
@@ -636,22 +628,22 @@ public class scanetickets : MonoBehaviour {
                 {
                     stats = status.Split(';');
                     int st;
-                    if (phase2rang < 0 || stats.Length <= phase2rang)
+                    if (statusrang < 0 || stats.Length <= statusrang)
                     {
-                        phase2result = -3;
+                        statusresult = -3;
                     }
-                    else if (int.TryParse(stats[phase2rang].Split(':')[0], out st))
+                    else if (int.TryParse(stats[statusrang].Split(':')[0], out st))
                     {
-                        phase2result = st;
+                        statusresult = st;
                     }
                 }
             }
         }
         else
         {
-            phase2result = -1;
+            statusresult = -1;
         }
-        return phase2result;
+        return statusresult;
     }
 
     int sqlquerysync2(string Q, string type = "1")
@@ -686,7 +678,7 @@ public class scanetickets : MonoBehaviour {
         RP.cloud.OnSuccess -= onscanok;
         ohno.Play();
         settorchstat = lasttorchstat;
-        pleasesettorchetime = System.Environment.TickCount + 500;
+        pleasesettorchtime = System.Environment.TickCount + 500;
         pleasesettorch = true;
         dlg.errbox("Erreur dans onscanerr: " + s);
     }
@@ -725,7 +717,7 @@ public class scanetickets : MonoBehaviour {
         }
         yes.Play();
         settorchstat = lasttorchstat;
-        pleasesettorchetime = System.Environment.TickCount + 500;
+        pleasesettorchtime = System.Environment.TickCount + 500;
         pleasesettorch = true;
     }
 
@@ -781,8 +773,8 @@ public class scanetickets : MonoBehaviour {
                     lastnlines = nlines;
                     if (s.Length > 0)
                     {
-                        string cui = "";
-                        if (pcloud.DecryptString(s, ref cui) || s[0] == '!')
+                        string dec = "";
+                        if (pcloud.DecryptString(s, ref dec) || s[0] == '!')
                         {
                             coderead(s);
                         }
@@ -797,7 +789,7 @@ public class scanetickets : MonoBehaviour {
             }
         }
 
-        if (pleasesettorch && pleasesettorchetime < System.Environment.TickCount)
+        if (pleasesettorch && pleasesettorchtime < System.Environment.TickCount)
         {
             pleasesettorch = false;
             dcc.setTorch(settorchstat);
@@ -814,7 +806,7 @@ public class scanetickets : MonoBehaviour {
                 pleaseplay = false;
                 qdt.Play();
                 settorchstat = lasttorchstat;
-                pleasesettorchetime = System.Environment.TickCount + 500;
+                pleasesettorchtime = System.Environment.TickCount + 500;
                 pleasesettorch = true;
             }
         }
@@ -912,12 +904,12 @@ public class scanetickets : MonoBehaviour {
 
         }
 
-        float perc = (npaid == 0) ? 0f : ((float)ncounted / (float)npaid);
+        float perc = (npaid == 0) ? 0f : ((float)ncounted / npaid);
         perc = perc * 100f;
         stats.text = ncounted.ToString() + "/" + npaid.ToString() + " scannés (" + perc.ToString("0.00") + "%)";
         qdt.Play();
         this.settorchstat = lasttorchstat;
-        pleasesettorchetime = System.Environment.TickCount + 500;
+        pleasesettorchtime = System.Environment.TickCount + 500;
         pleasesettorch = true;
 
     }
@@ -927,26 +919,26 @@ public class scanetickets : MonoBehaviour {
         qdt.Stop();
         scaneticketgameobject.SetActive(false);
     }
-    public int marketicktasused(oneeticket eticket)
+    public int marketicketasused(oneeticket eticket)
     {
         int statbit = 0;
-        if (int.TryParse(eticket.maustatus[(int)eticket.rang - 1].Split(':')[0], out statbit))
+        if (int.TryParse(eticket.status[(int)eticket.rang - 1].Split(':')[0], out statbit))
         {
             statbit = statbit | 8;
             var dt = System.DateTime.Now;
             string snowDate = dt.ToString("yyy") + "-" + dt.ToString("MM") + "-" + dt.ToString("dd") + " "
                 + dt.ToString("HH") + ":" + dt.ToString("mm") + ":" + dt.ToString("ss");
 
-            eticket.maustatus[(int)eticket.rang - 1] = statbit.ToString() + ":" + snowDate;
+            eticket.status[(int)eticket.rang - 1] = statbit.ToString() + ":" + snowDate;
 
             string su = "";
-            for (uint i = 0; i < eticket.maustatus.Length; i++)
+            for (uint i = 0; i < eticket.status.Length; i++)
             {
                 if (i > 0)
                 {
                     su += ";";
                 }
-                su += eticket.maustatus[i];
+                su += eticket.status[i];
             }
 
             string Q = "UPDATE eticketsnew SET status='" + su.Replace("'", "''") + "' WHERE id=" + eticket.sn.ToString();
@@ -985,14 +977,14 @@ public class scanetickets : MonoBehaviour {
 
         ddindexs = new List<int>();
         showdd.options = new List<Dropdown.OptionData>();
-        var dm = System.DateTime.Now+new System.TimeSpan(0,-180,0);
+        var limit = System.DateTime.Now+new System.TimeSpan(0,-180,0);
         for (i = 0; i < RP.cloud.p_shows.Count; i++)
         {
-            if (RP.cloud.p_shows[i].dt >= dm)
+            if (RP.cloud.p_shows[i].dt >= limit)
             {
-                string rm = getroomshortname(RP.cloud.p_shows[i].room);
+                string roomname = getroomshortname(RP.cloud.p_shows[i].room);
                 Dropdown.OptionData optData = new Dropdown.OptionData(
-RP.cloud.p_shows[i].dt.ToString(new CultureInfo("fr-FR")) + " " + rm + " " + RP.cloud.p_shows[i].showname
+RP.cloud.p_shows[i].dt.ToString(new CultureInfo("fr-FR")) + " " + roomname + " " + RP.cloud.p_shows[i].showname
 );
                 
                 showdd.options.Add(optData);

@@ -117,7 +117,7 @@ public class reservation
         Assert.Equal($"Plein:20:0:0:0:{W};Repas:12:1:1:0:{W};Place30:30:0:0:1:{W}", db.sql($"SELECT prices FROM shows WHERE id={showid}").Split('"')[3]);
         Assert.Equal("0;2 Contenu: 50€ (2 éléments) False", string.Join(" ", new[] { "RP.ril.gettypes()", "RP.totalinfos.text", "RP.scanetickets.gameObject.activeSelf" }.Select(s.exec)));
         scanetickets se = ((reservationhost)s.main).RP.scanetickets;
-        Assert.Equal(0, se.marketicktasused(se.etickets[0]));
+        Assert.Equal(0, se.marketicketasused(se.etickets[0]));
         Assert.Matches("^\\[\\{\"status\":\"1:2026-12-01 10:00:00;9:\\d{4}-\\d\\d-\\d\\d \\d\\d:\\d\\d:\\d\\d\"\\}\\]$", db.sql("SELECT status FROM eticketsnew WHERE id=6000030"));
         s.exec("RP.scanetickets.onclean()");
         Assert.Equal("(0 etickets) True", string.Join(" ", new[] { "RP.scanetickets.lastscanokdetail.text", "RP.okbutton.activeSelf" }.Select(s.exec)));
