@@ -117,20 +117,20 @@ public class stats2 : MonoBehaviour
         cloud.OnError -= ongscerr;
         getscok = -1;
     }
-    int getgpmok = 0;
+    int getpmok = 0;
     public void ongpmok(string s)
     {
         cloud.parsepms(s);
         cloud.OnSuccess -= ongpmok;
         cloud.OnError -= ongpmerr;
-        getgpmok = 1;
+        getpmok = 1;
     }
     public void ongpmerr(string s)
     {
         Debug.LogError("ongpmerr:" + s);
         cloud.OnSuccess -= ongpmok;
         cloud.OnError -= ongpmerr;
-        getgpmok = -1;
+        getpmok = -1;
     }
     public void ongpok(string s)
     {
@@ -170,7 +170,7 @@ public class stats2 : MonoBehaviour
     }
 
 
-    string paded(string s, int length)
+    string padded(string s, int length)
     {
         if (s.Length > length)
             return s.Substring(0, length);
@@ -303,8 +303,8 @@ public class stats2 : MonoBehaviour
         double bigtotaldroitsdauteur = 0;
         double bigtotalastpcnv = 0;
         int bigtotalnbplaces = 0;
-        List<double> _bigtotalttva = new List<double>();
-        List<double> _bigtotaltva = new List<double>();
+        List<double> bigtotalttvas = new List<double>();
+        List<double> bigtotaltvas = new List<double>();
         int i, j;
 
         if (type.value == 7)
@@ -395,7 +395,7 @@ public class stats2 : MonoBehaviour
 
                     if (reserveposs.Count > 0)
                     {
-                        showstatforthesereservesposs(ref _bigtotalttva, ref _bigtotaltva, out retouttva, out retoutttc, out retafacturerpartage50, out retouttht, reserveposs, ref totalnbs, ref totalamounts, catandcaps, out retmontantdroitdauteur, out retmontantastpcnv, false, 0, 0);
+                        showstatforthesereservesposs(ref bigtotalttvas, ref bigtotaltvas, out retouttva, out retoutttc, out retafacturerpartage50, out retouttht, reserveposs, ref totalnbs, ref totalamounts, catandcaps, out retmontantdroitdauteur, out retmontantastpcnv, false, 0, 0);
                     }
 
                     totalttc+=retoutttc;
@@ -427,7 +427,6 @@ public class stats2 : MonoBehaviour
 
 
         List<contrat> contrats = new List<contrat>();
-        List<int> SHOWIDSS = new List<int>();
 
         cloud.p_reserves = new List<p_reserve>();
         uint maxshowperrequest=20;
@@ -449,9 +448,8 @@ public class stats2 : MonoBehaviour
                     if (!(cloud.p_rooms[cloud.getroomposfromid(cloud.p_shows[i].room)].shortname.IndexOf(roomfilter.text, StringComparison.CurrentCultureIgnoreCase) >= 0))
                         continue;
                 }
-                if (SHOWIDSS.Contains(cloud.p_shows[i].id))
+                if (showidss.Contains(cloud.p_shows[i].id))
                     continue;
-                SHOWIDSS.Add(cloud.p_shows[i].id);
 
                 showidss.Add(cloud.p_shows[i].id);
                 showposs.Add(cloud.getshowposfromid(cloud.p_shows[i].id));
@@ -516,17 +514,17 @@ public class stats2 : MonoBehaviour
 
                 for (i = 0; i < showposs.Count; i++)
                 {
-                    int j2 = showposs[i];
-                    if (cloud.p_shows[j2].peoples.Length <= 0)
+                    int showpos = showposs[i];
+                    if (cloud.p_shows[showpos].peoples.Length <= 0)
                         continue;
-                    string[] tt = cloud.p_shows[j2].peoples.Split(';');
-                    foreach (string sss in tt)
+                    string[] peoples = cloud.p_shows[showpos].peoples.Split(';');
+                    foreach (string people in peoples)
                     {
-                        string[] tt2 = sss.Split(':');
-                        if (tt2.Length < 5)
+                        string[] fields = people.Split(':');
+                        if (fields.Length < 5)
                             continue;
                         int pid;
-                        if (!int.TryParse(tt2[0], out pid))
+                        if (!int.TryParse(fields[0], out pid))
                             continue;
 
 
@@ -537,13 +535,13 @@ public class stats2 : MonoBehaviour
 
                         if (peoplepos < 0 || peoplepos >= cloud.p_users.Count)
                             continue;
-                        int pr;
-                        if (!int.TryParse(tt2[1], out pr))
+                        int paytype;
+                        if (!int.TryParse(fields[1], out paytype))
                             continue;
 
 
 
-                        if (pr != 0 && pr != 1 && pr != 2 && pr != 4 && pr != 5 && pr != 6 && pr!=7)
+                        if (paytype != 0 && paytype != 1 && paytype != 2 && paytype != 4 && paytype != 5 && paytype != 6 && paytype!=7)
                             continue;
                         if (!peopleids.Contains(pid))
                             peopleids.Add(pid);
@@ -564,70 +562,70 @@ public class stats2 : MonoBehaviour
 
                     for (i = 0; i < showposs.Count; i++)
                     {
-                        int j2 = showposs[i];
-                        if (cloud.p_shows[j2].peoples.Length <= 0)
+                        int showpos = showposs[i];
+                        if (cloud.p_shows[showpos].peoples.Length <= 0)
                             continue;
-                        string[] tt = cloud.p_shows[j2].peoples.Split(';');
-                        foreach (string sss in tt)
+                        string[] peoples = cloud.p_shows[showpos].peoples.Split(';');
+                        foreach (string people in peoples)
                         {
-                            string[] tt2 = sss.Split(':');
-                            if (tt2.Length < 5)
+                            string[] fields = people.Split(':');
+                            if (fields.Length < 5)
                                 continue;
-                            int pid2;
-                            if (!int.TryParse(tt2[0], out pid2))
+                            int pid;
+                            if (!int.TryParse(fields[0], out pid))
                                 continue;
-                            if (pid2 != peopleids[j])
+                            if (pid != peopleids[j])
                                 continue;
 
                             if (type.value == 4)
                             {
-                                results.text += "\n<color=blue>" + cloud.p_shows[j2].showname + " " + cloud.p_shows[j2].dt.ToString(new CultureInfo("FR-fr")) + "</color>";
+                                results.text += "\n<color=blue>" + cloud.p_shows[showpos].showname + " " + cloud.p_shows[showpos].dt.ToString(new CultureInfo("FR-fr")) + "</color>";
 
-                                int userpos = cloud.getuserposfromid(pid2);
+                                int userpos = cloud.getuserposfromid(pid);
                                 if (userpos < 0 || userpos >= cloud.p_users.Count)
                                     continue;
-                                int pid;
-                                if (!int.TryParse(tt2[1], out pid))
+                                int paytype;
+                                if (!int.TryParse(fields[1], out paytype))
                                     continue;
 
-                                if (pid == 0)
-                                    results.text += "\n<color=purple>%(" + tt2[2] + ")</color>";
-                                if (pid == 1)
-                                    results.text += "\n<color=purple>Forfait " + tt2[2] + "€</color>";
-                                if (pid == 2)
-                                    results.text += "\n<color=purple>Cachet " + tt2[2] + "€</color>";
-                                if (pid == 4)
-                                    results.text += "\n<color=purple>Groupé avec cachet précédent " + tt2[2] + "€</color>";
-                                if (pid == 5)
-                                    results.text += "\n<color=purple>%(" + tt2[2] + ")</color>";
-                                if (pid == 6)
-                                    results.text += "\n<color=purple>Cachet " + tt2[2] + "€</color>";
-                                if (pid == 7)
-                                    results.text += "\n<color=purple>Cachet " + tt2[2] + "€</color>";
+                                if (paytype == 0)
+                                    results.text += "\n<color=purple>%(" + fields[2] + ")</color>";
+                                if (paytype == 1)
+                                    results.text += "\n<color=purple>Forfait " + fields[2] + "€</color>";
+                                if (paytype == 2)
+                                    results.text += "\n<color=purple>Cachet " + fields[2] + "€</color>";
+                                if (paytype == 4)
+                                    results.text += "\n<color=purple>Groupé avec cachet précédent " + fields[2] + "€</color>";
+                                if (paytype == 5)
+                                    results.text += "\n<color=purple>%(" + fields[2] + ")</color>";
+                                if (paytype == 6)
+                                    results.text += "\n<color=purple>Cachet " + fields[2] + "€</color>";
+                                if (paytype == 7)
+                                    results.text += "\n<color=purple>Cachet " + fields[2] + "€</color>";
                             }
 
                             if (type.value == 8 || type.value == 9)
                             {
-                                results.text += "\n" + paded(cloud.p_shows[j2].showname, 30);
-                                results.text += " " + paded(cloud.p_shows[j2].internalid, 20);
-                                string roomshortname = "";
-                                int roompos = cloud.getroomposfromid(cloud.p_shows[j2].room);
+                                results.text += "\n" + padded(cloud.p_shows[showpos].showname, 30);
+                                results.text += " " + padded(cloud.p_shows[showpos].internalid, 20);
+                                string roomname = "";
+                                int roompos = cloud.getroomposfromid(cloud.p_shows[showpos].room);
                                 if (roompos >= 0)
                                 {
-                                    roomshortname = cloud.p_rooms[roompos].name;
+                                    roomname = cloud.p_rooms[roompos].name;
                                 }
-                                results.text += " " + paded(roomshortname, 20);
+                                results.text += " " + padded(roomname, 20);
 
-                                results.text += " " + paded(cloud.p_shows[j2].dt.ToString(new CultureInfo("FR-fr")), 30);
-                                int userpos = cloud.getuserposfromid(pid2);
+                                results.text += " " + padded(cloud.p_shows[showpos].dt.ToString(new CultureInfo("FR-fr")), 30);
+                                int userpos = cloud.getuserposfromid(pid);
                                 if (userpos >= 0 && userpos < cloud.p_users.Count)
                                 {
-                                    int pid;
+                                    int paytype;
                                     double spectacleheures = 0;
                                     double spectaclecachets = 0;
-                                    if (int.TryParse(tt2[1], out pid))
+                                    if (int.TryParse(fields[1], out paytype))
                                     {
-                                        switch (pid)
+                                        switch (paytype)
                                         {
                                             case 2:
                                                 {
@@ -645,11 +643,11 @@ public class stats2 : MonoBehaviour
                                                         newcontrat.peopleid = cloud.p_users[peoplepos].id;
                                                         newcontrat.showids = new List<int>();
                                                         newcontrat.heurespershows = new List<double>();
-                                                        newcontrat.type = (tt2[3] == "Comédien") ? 0 : 1;
+                                                        newcontrat.type = (fields[3] == "Comédien") ? 0 : 1;
 
                                                         contrats.Add(newcontrat);
                                                     }
-                                                    contrats[k].showids.Add(cloud.p_shows[j2].id);
+                                                    contrats[k].showids.Add(cloud.p_shows[showpos].id);
                                                     contrats[k].totalcachets += spectaclecachets;
                                                     contrats[k].totalheures += spectacleheures;
 
@@ -664,11 +662,11 @@ public class stats2 : MonoBehaviour
                                                 break;
                                             case 6:
                                                 {
-                                                    if (currentday != cloud.p_shows[j2].dt.Day || currentmonth != cloud.p_shows[j2].dt.Month || currentyear != cloud.p_shows[j2].dt.Year)
+                                                    if (currentday != cloud.p_shows[showpos].dt.Day || currentmonth != cloud.p_shows[showpos].dt.Month || currentyear != cloud.p_shows[showpos].dt.Year)
                                                     {
-                                                        currentday = cloud.p_shows[j2].dt.Day;
-                                                        currentmonth = cloud.p_shows[j2].dt.Month;
-                                                        currentyear = cloud.p_shows[j2].dt.Year;
+                                                        currentday = cloud.p_shows[showpos].dt.Day;
+                                                        currentmonth = cloud.p_shows[showpos].dt.Month;
+                                                        currentyear = cloud.p_shows[showpos].dt.Year;
                                                         spectacleheures = 4;
                                                     }
                                                     int k;
@@ -683,11 +681,11 @@ public class stats2 : MonoBehaviour
                                                         newcontrat.peopleid = cloud.p_users[peoplepos].id;
                                                         newcontrat.showids = new List<int>();
                                                         newcontrat.heurespershows = new List<double>();
-                                                        newcontrat.type = (tt2[3] == "Comédien")?0:1;
+                                                        newcontrat.type = (fields[3] == "Comédien")?0:1;
 
                                                         contrats.Add(newcontrat);
                                                     }
-                                                    contrats[k].showids.Add(cloud.p_shows[j2].id);
+                                                    contrats[k].showids.Add(cloud.p_shows[showpos].id);
                                                     contrats[k].totalcachets += spectaclecachets;
                                                     contrats[k].totalheures += spectacleheures;
 
@@ -715,11 +713,11 @@ public class stats2 : MonoBehaviour
                                                         newcontrat.peopleid = cloud.p_users[peoplepos].id;
                                                         newcontrat.showids = new List<int>();
                                                         newcontrat.heurespershows = new List<double>();
-                                                        newcontrat.type = (tt2[3] == "Comédien") ? 0 : 1;
+                                                        newcontrat.type = (fields[3] == "Comédien") ? 0 : 1;
 
                                                         contrats.Add(newcontrat);
                                                     }
-                                                    contrats[k].showids.Add(cloud.p_shows[j2].id);
+                                                    contrats[k].showids.Add(cloud.p_shows[showpos].id);
                                                     contrats[k].totalcachets += spectaclecachets;
                                                     contrats[k].totalheures += spectacleheures;
 
@@ -731,25 +729,25 @@ public class stats2 : MonoBehaviour
                                         }
                                     }
 
-                                    if (pid == 2 || pid == 6 || pid == 7)
+                                    if (paytype == 2 || paytype == 6 || paytype == 7)
                                     {
-                                        results.text += " " + paded(spectacleheures == 0 ? "" : spectacleheures.ToString("0.00 H"), 7);
+                                        results.text += " " + padded(spectacleheures == 0 ? "" : spectacleheures.ToString("0.00 H"), 7);
 
                                         totalheures += spectacleheures;
                                         totalcachets += spectaclecachets;
                                         continue;
                                     }
-                                    switch (pid)
+                                    switch (paytype)
                                     {
                                         case 0:
-                                            results.text += " " + paded("%", 7);
+                                            results.text += " " + padded("%", 7);
                                             break;
 
                                         case 1:
-                                            results.text += " " + paded("forfait", 7);
+                                            results.text += " " + padded("forfait", 7);
                                             break;
                                         case 5:
-                                            results.text += " " + paded("% d100%", 7);
+                                            results.text += " " + padded("% d100%", 7);
                                             break;
                                     }
 
@@ -769,15 +767,15 @@ public class stats2 : MonoBehaviour
             }
             if (type.value == 2)
             {
-                getgpmok = 0;
+                getpmok = 0;
 
                 yield return new WaitUntil(() => cloud.getpms(login.loginowner) >= 0);
 
                 cloud.OnSuccess += ongpmok;
                 cloud.OnError += ongpmerr;
-                yield return new WaitUntil(() => getgpmok != 0);
+                yield return new WaitUntil(() => getpmok != 0);
 
-                if (getgpmok < 0)
+                if (getpmok < 0)
                 {
                     Debug.LogError("Erreur à la récupération de la liste des méthodes de paiement");
 
@@ -834,22 +832,22 @@ public class stats2 : MonoBehaviour
                             for (k = 0; k < validreservations.Count; k++)
                             {
                                 string[] tpayd = cloud.p_reserves[validreservations[k]].tpayd.Split(';');
-                                foreach (string t in tpayd)
+                                foreach (string payment in tpayd)
                                 {
-                                    string[] tq = t.Split('$');
+                                    string[] fields = payment.Split('$');
 
-                                    if (tq.Length < 4)
+                                    if (fields.Length < 4)
                                         continue;
 
                                     double montant = 0;
-                                    double.TryParse(tq[0].Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out montant);
-                                    int pos = -1;
-                                    int.TryParse(tq[1], out pos);
+                                    double.TryParse(fields[0].Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out montant);
+                                    int pmid = -1;
+                                    int.TryParse(fields[1], out pmid);
 
                                     int a;
                                     for (a = 0; a < cloud.p_pms.Count; a++)
                                     {
-                                        if (pos == cloud.p_pms[a].id)
+                                        if (pmid == cloud.p_pms[a].id)
                                             break;
                                     }
                                     if (a == cloud.p_pms.Count)
@@ -951,15 +949,15 @@ public class stats2 : MonoBehaviour
 
                         for(int j2=0;j2< showttva.Count;j2++)
                         {
-                            int jj = _bigtotalttva.IndexOf(showttva[j2]);
+                            int jj = bigtotalttvas.IndexOf(showttva[j2]);
                             if(jj<0)
                             {
-                                _bigtotalttva.Add(showttva[j2]);
-                                _bigtotaltva.Add(showtva[j2]);
+                                bigtotalttvas.Add(showttva[j2]);
+                                bigtotaltvas.Add(showtva[j2]);
                             }
                             else
                             {
-                                _bigtotaltva[jj] += showtva[j2];
+                                bigtotaltvas[jj] += showtva[j2];
                             }
                             
                         }
@@ -1017,12 +1015,12 @@ public class stats2 : MonoBehaviour
                     results.text += "\n<color=black>Total global ASTP/CNV /2 : " + (bigtotalastpcnv / 2).ToString("0.00") + "€</color>";
                 }
 
-                if (_bigtotalttva.Count > 0)
+                if (bigtotalttvas.Count > 0)
                 {
-                    for (int j2 = 0; j2 < _bigtotalttva.Count; j2++)
+                    for (int j2 = 0; j2 < bigtotalttvas.Count; j2++)
                     {
                         if (type.value != 10 && type.value != 11)
-                            results.text += "\nTotal global tva à " + _bigtotalttva[j2].ToString("0.00") + "% " + _bigtotaltva[j2].ToString("0.00") + "€";
+                            results.text += "\nTotal global tva à " + bigtotalttvas[j2].ToString("0.00") + "% " + bigtotaltvas[j2].ToString("0.00") + "€";
                     }
                 }
             }
@@ -1032,27 +1030,27 @@ public class stats2 : MonoBehaviour
         {
             for(int cc=0;cc<contrats.Count;cc++)
             {
-                topdf tt = new topdf();
+                topdf pdf = new topdf();
                 double montantcachet = 118;
-                tt.type = contrats[cc].type;
-                tt.LISTECACHETETMONTANT = "- " + contrats[cc].totalcachets.ToString() + " cachets de " + montantcachet.ToString()+" euros bruts,";
-                tt.TOTALCACHETETMONTANT = "- Soit un total de " + (contrats[cc].totalcachets * montantcachet).ToString() + " euros.";
-                tt.DATEDUJOUR = DateTime.Now.ToShortDateString();
+                pdf.type = contrats[cc].type;
+                pdf.LISTECACHETETMONTANT = "- " + contrats[cc].totalcachets.ToString() + " cachets de " + montantcachet.ToString()+" euros bruts,";
+                pdf.TOTALCACHETETMONTANT = "- Soit un total de " + (contrats[cc].totalcachets * montantcachet).ToString() + " euros.";
+                pdf.DATEDUJOUR = DateTime.Now.ToShortDateString();
                 int showpos = cloud.getshowposfromid(contrats[cc].showids[0]);
 
                 DateTime dateengagement = cloud.p_shows[showpos].dt;
                 DateTime datefin = cloud.p_shows[showpos].dt;
-                tt.LISTENOMSPECTACLESAVECNUMEROOBJETS = "- "+cloud.p_shows[showpos].showname + "  (n° d’objet :" + cloud.p_shows[showpos].internalid + ")";
-                List<string> __internalids = new List<string>();
-                __internalids.Add(tt.LISTENOMSPECTACLESAVECNUMEROOBJETS);
-                tt.LISTELIEUXREPRESENTATION = "";
+                pdf.LISTENOMSPECTACLESAVECNUMEROOBJETS = "- "+cloud.p_shows[showpos].showname + "  (n° d’objet :" + cloud.p_shows[showpos].internalid + ")";
+                List<string> internalids = new List<string>();
+                internalids.Add(pdf.LISTENOMSPECTACLESAVECNUMEROOBJETS);
+                pdf.LISTELIEUXREPRESENTATION = "";
                 int roomposs = cloud.getroomposfromid(cloud.p_shows[showpos].room);
                 if (roomposs >= 0)
                 {
-                    tt.LISTELIEUXREPRESENTATION += cloud.p_rooms[roomposs].name + " " + cloud.p_rooms[roomposs].postaladdress;
+                    pdf.LISTELIEUXREPRESENTATION += cloud.p_rooms[roomposs].name + " " + cloud.p_rooms[roomposs].postaladdress;
                 }
 
-                List<string> __roomsnames = new List<string> { tt.LISTELIEUXREPRESENTATION };
+                List<string> roomsnames = new List<string> { pdf.LISTELIEUXREPRESENTATION };
                
 
 
@@ -1062,17 +1060,17 @@ public class stats2 : MonoBehaviour
                     int showposl = cloud.getshowposfromid(contrats[cc].showids[k+1]);
                     if (cloud.p_shows[showposk].dt > cloud.p_shows[showposl].dt)
                     {
-                        int vv = contrats[cc].showids[k];
+                        int showid = contrats[cc].showids[k];
                         contrats[cc].showids[k] = contrats[cc].showids[k+1];
-                        contrats[cc].showids[k+1] = vv;
-                        double vv2 = contrats[cc].heurespershows[k];
+                        contrats[cc].showids[k+1] = showid;
+                        double heures = contrats[cc].heurespershows[k];
                         contrats[cc].heurespershows[k] = contrats[cc].heurespershows[k + 1];
-                        contrats[cc].heurespershows[k + 1] = vv2;
+                        contrats[cc].heurespershows[k + 1] = heures;
 
                     }
                 }
 
-                tt.LISTESEMAINESAVECHEURES = "";
+                pdf.LISTESEMAINESAVECHEURES = "";
 
                 DateTime mondaydate = cloud.p_shows[cloud.getshowposfromid(contrats[cc].showids[0])].dt;
                 while (mondaydate.DayOfWeek != DayOfWeek.Monday)
@@ -1090,10 +1088,10 @@ public class stats2 : MonoBehaviour
 
                     if (heuressemaine > 0)
                     {
-                        if (tt.LISTESEMAINESAVECHEURES.Length > 0)
-                            tt.LISTESEMAINESAVECHEURES += "\r\n";
-                        tt.LISTESEMAINESAVECHEURES += "Semaine du " + mondaydate.ToLongDateString() + " au " + (mondaydate + new TimeSpan(6, 0, 0, 0)).ToLongDateString();
-                        tt.LISTESEMAINESAVECHEURES += " : " + heuressemaine.ToString() + " heures";
+                        if (pdf.LISTESEMAINESAVECHEURES.Length > 0)
+                            pdf.LISTESEMAINESAVECHEURES += "\r\n";
+                        pdf.LISTESEMAINESAVECHEURES += "Semaine du " + mondaydate.ToLongDateString() + " au " + (mondaydate + new TimeSpan(6, 0, 0, 0)).ToLongDateString();
+                        pdf.LISTESEMAINESAVECHEURES += " : " + heuressemaine.ToString() + " heures";
                     }
                     mondaydate += new TimeSpan(7, 0, 0, 0);
                 } while (mondaydate < cloud.p_shows[cloud.getshowposfromid(contrats[cc].showids[contrats[cc].showids.Count - 1])].dt);
@@ -1106,21 +1104,18 @@ public class stats2 : MonoBehaviour
                     {
 
                         string rn = cloud.p_rooms[roomposs].name + " " + cloud.p_rooms[roomposs].postaladdress;
-                        if (!__roomsnames.Contains(rn))
+                        if (!roomsnames.Contains(rn))
                         {
-                            __roomsnames.Add(rn);
-                            tt.LISTELIEUXREPRESENTATION += "\r\n" + rn;
+                            roomsnames.Add(rn);
+                            pdf.LISTELIEUXREPRESENTATION += "\r\n" + rn;
                         }
 
                     }
                     string internalid = "- " + cloud.p_shows[showpos].showname + "  (n° d’objet :" + cloud.p_shows[showpos].internalid + ")";
-                    bool alreadyhere = false;
-                    if (__internalids.Contains(internalid))
-                        alreadyhere = true;
-                    if (!alreadyhere)
+                    if (!internalids.Contains(internalid))
                     {
-                        __internalids.Add(internalid);
-                        tt.LISTENOMSPECTACLESAVECNUMEROOBJETS += "\r\n" + internalid;
+                        internalids.Add(internalid);
+                        pdf.LISTENOMSPECTACLESAVECNUMEROOBJETS += "\r\n" + internalid;
                     }
                     if (dateengagement > cloud.p_shows[showpos].dt)
                         dateengagement = cloud.p_shows[showpos].dt;
@@ -1129,10 +1124,10 @@ public class stats2 : MonoBehaviour
                 }
 
 
-                tt.DATEENGAGEMENT = dateengagement.ToShortDateString();
-                tt.DATEFINCONTRAT = datefin.ToShortDateString();
-                tt.DATEDEBUTCONTRAT = tt.DATEENGAGEMENT;
-                tt.TOTALHEURESPARMOIS = contrats[cc].totalheures.ToString() + " heures par mois";
+                pdf.DATEENGAGEMENT = dateengagement.ToShortDateString();
+                pdf.DATEFINCONTRAT = datefin.ToShortDateString();
+                pdf.DATEDEBUTCONTRAT = pdf.DATEENGAGEMENT;
+                pdf.TOTALHEURESPARMOIS = contrats[cc].totalheures.ToString() + " heures par mois";
                 var peopleposition = cloud.getuserposfromid(contrats[cc].peopleid);
 
                 if (cloud.p_users[peopleposition].titre.Length == 0)
@@ -1164,33 +1159,33 @@ public class stats2 : MonoBehaviour
                     results.text += "\n<color=red>" + cloud.p_users[peopleposition].firstname + " " + cloud.p_users[peopleposition].lastname + ": Adresse postale non documentée</color>";
                 }
 
-                string _p = JsonUtility.ToJson(cloud.p_users[peopleposition]);
-                string tp1 = System.IO.Path.GetTempFileName();
-                StreamWriter writer1 = new StreamWriter(tp1, true);
-                writer1.WriteLine(_p);
+                string userjson = JsonUtility.ToJson(cloud.p_users[peopleposition]);
+                string userfile = System.IO.Path.GetTempFileName();
+                StreamWriter writer1 = new StreamWriter(userfile, true);
+                writer1.WriteLine(userjson);
                 writer1.Close();
 
-                string _q = JsonUtility.ToJson(tt);
-                string tq1 = System.IO.Path.GetTempFileName();
-                StreamWriter writer2 = new StreamWriter(tq1, true);
-                writer2.WriteLine(_q);
+                string pdfjson = JsonUtility.ToJson(pdf);
+                string pdffile = System.IO.Path.GetTempFileName();
+                StreamWriter writer2 = new StreamWriter(pdffile, true);
+                writer2.WriteLine(pdfjson);
                 writer2.Close();
 
                 string execcommand = UnityEngine.Application.streamingAssetsPath+"\\Release\\net8.0\\pdf.exe";
 
                 string arg = "";
-                if (tt.type == 0)
+                if (pdf.type == 0)
                     arg = UnityEngine.Application.streamingAssetsPath + "\\Release\\net8.0\\contratcomedien.txt";
                 else
                     arg = UnityEngine.Application.streamingAssetsPath + "\\Release\\net8.0\\contratregisseur.txt";
-                string arguments = "\"" + tp1 + "\" \"" + arg + "\" \"" + tq1 + "\"";
+                string arguments = "\"" + userfile + "\" \"" + arg + "\" \"" + pdffile + "\"";
                 System.Diagnostics.Process.Start(execcommand, arguments);
             }
         }
         inrefresh = false;
     }
 
-    public string showstatforthesereservesposs(ref List<double> _ttva,ref List<double> tva, out double totaltva, out double totalttc, out double afacturerpartage50, out double totalht, List<int> reserveposs, ref List<uint> totalnbs, ref List<double> totalamounts, string[] catandcaps, out double retmontantdroitdauteur, out double retmontantastpcnv, bool nortf = false, double droits = 0, double prcdu = 0, bool onlyplace=false, double frais = 0, double astpcnv = 0)
+    public string showstatforthesereservesposs(ref List<double> ttvas,ref List<double> tvas, out double totaltva, out double totalttc, out double afacturerpartage50, out double totalht, List<int> reserveposs, ref List<uint> totalnbs, ref List<double> totalamounts, string[] catandcaps, out double retmontantdroitdauteur, out double retmontantastpcnv, bool nortf = false, double droits = 0, double prcdu = 0, bool onlyplace=false, double frais = 0, double astpcnv = 0)
     {
         string res = "";
 
@@ -1199,54 +1194,53 @@ public class stats2 : MonoBehaviour
         List<double> perttva = new List<double>();
         List<uint> perttvanb = new List<uint>();
         List<double> perttvaprice = new List<double>();
-        bool isrtf = false;
+        bool hasrefunds = false;
         for (i = 0; i < reserveposs.Count; i++)
         {
-            List<uint> pttnbs = new List<uint>();
-            List<double> pttamnts = new List<double>();
-            List<double> p5amnts = new List<double>();
-            List<uint> tot = new List<uint>();
+            List<uint> nbs = new List<uint>();
+            List<double> amountsht = new List<double>();
+            List<double> amountsttc = new List<double>();
+            List<uint> nbpertarif = new List<uint>();
 
             int j = reserveposs[i];
             if (j >= cloud.p_reserves.Count)
                 continue;
-            string[] tt = cloud.p_shows[cloud.getshowposfromid(cloud.p_reserves[j].showid)].prices.Split(';');
+            string[] tarifs = cloud.p_shows[cloud.getshowposfromid(cloud.p_reserves[j].showid)].prices.Split(';');
             string[] ttva = cloud.p_shows[cloud.getshowposfromid(cloud.p_reserves[j].showid)].tva.Split(';');
 
-            reservelist.toplacestr(cloud, cloud.p_reserves[j].showid, cloud.p_reserves[j].types, ref pttnbs, ref pttamnts, ref p5amnts, ref tot, cloud.p_reserves[j].printed, cloud.p_reserves[j].refunded, true, true, false, onlyplace);
-            List<uint> pttnbs2 = new List<uint>();
-            List<double> pttamnts2 = new List<double>();
-            List<double> pttamnttva = new List<double>();
-            List<uint> totprint = new List<uint>();
-            string result1
-                = reservelist.toplacestr(cloud, cloud.p_reserves[j].showid, cloud.p_reserves[j].types, ref pttnbs2, ref pttamnts2, ref pttamnttva, ref totprint, cloud.p_reserves[j].printed, cloud.p_reserves[j].refunded, true, false, true,onlyplace);
-                for (int k = 0; k < pttnbs.Count; k++)
+            reservelist.toplacestr(cloud, cloud.p_reserves[j].showid, cloud.p_reserves[j].types, ref nbs, ref amountsht, ref amountsttc, ref nbpertarif, cloud.p_reserves[j].printed, cloud.p_reserves[j].refunded, true, true, false, onlyplace);
+            List<uint> refundednbs = new List<uint>();
+            List<double> refundedamountsht = new List<double>();
+            List<double> refundedamountsttc = new List<double>();
+            List<uint> refundednbpertarif = new List<uint>();
+            string refunds
+                = reservelist.toplacestr(cloud, cloud.p_reserves[j].showid, cloud.p_reserves[j].types, ref refundednbs, ref refundedamountsht, ref refundedamountsttc, ref refundednbpertarif, cloud.p_reserves[j].printed, cloud.p_reserves[j].refunded, true, false, true,onlyplace);
+                for (int k = 0; k < nbs.Count; k++)
                 {
-                    totalamounts[k] += p5amnts[k];
+                    totalamounts[k] += amountsttc[k];
 
-                    totalnbs[k] += pttnbs[k];
+                    totalnbs[k] += nbs[k];
                 }
-                if (result1.Length > 0)
-                    isrtf = true;
-                for (int k = 0; k < tot.Count; k++)
+                if (refunds.Length > 0)
+                    hasrefunds = true;
+                for (int k = 0; k < nbpertarif.Count; k++)
                 {
-                    if (tot[k] > 0)
+                    if (nbpertarif[k] > 0)
                     {
-                        string capname = tt[k].Split(':')[0];
+                        string capname = tarifs[k].Split(':')[0];
                         double capprice;
                         int tvaid;
-                        if (tt[k].Split(':')[3] != null)
+                        if (tarifs[k].Split(':')[3] != null)
                         {
-                            if (int.TryParse(tt[k].Split(':')[3],out tvaid))
+                            if (int.TryParse(tarifs[k].Split(':')[3],out tvaid))
                             {
                                 if (tvaid >= 0 && tvaid < ttva.Length)
                                 {
-                                    if (double.TryParse(tt[k].Split(':')[1].Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out capprice))
+                                    if (double.TryParse(tarifs[k].Split(':')[1].Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out capprice))
                                     {
                                         double tvavalue = 0;
 
-                                        int tvaid2 = tvaid;
-                                        if (double.TryParse(ttva[tvaid2].Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out tvavalue))
+                                        if (double.TryParse(ttva[tvaid].Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out tvavalue))
                                         {
                                             int z;
                                             for (z = 0; z < caps.Count; z++)
@@ -1261,7 +1255,7 @@ public class stats2 : MonoBehaviour
                                                 perttvanb.Add(0);
                                                 perttva.Add(tvavalue);
                                             }
-                                            perttvanb[z] += tot[k];
+                                            perttvanb[z] += nbpertarif[k];
                                         }
                                        
                                     }
@@ -1271,7 +1265,7 @@ public class stats2 : MonoBehaviour
                     }
                 }
         }
-        if (isrtf)
+        if (hasrefunds)
         {
             if (!nortf)
                 res += "<color=red>";
@@ -1350,18 +1344,18 @@ public class stats2 : MonoBehaviour
 
                 res += "\nTva à " + tvaval[i].ToString("0.00") + "% "+"HT:"+amountht.ToString("0.00")+" TVA:"+tvaamount[i].ToString("0.00")+"€"+" TTC:"+tvaprix[i].ToString("0.00")+"€";
                 int jj = 0;
-                for (; jj < _ttva.Count; jj++)
+                for (; jj < ttvas.Count; jj++)
                 {
-                    if (_ttva[jj] == tvaval[i])
+                    if (ttvas[jj] == tvaval[i])
                         break;
                 }
-                if (jj == _ttva.Count)
+                if (jj == ttvas.Count)
                 {
-                    _ttva.Add(0);
-                    tva.Add(0);
+                    ttvas.Add(0);
+                    tvas.Add(0);
                 }
-                _ttva[jj] = tvaval[i];
-                tva[jj] += tvaamount[i];
+                ttvas[jj] = tvaval[i];
+                tvas[jj] += tvaamount[i];
 
             }
 
@@ -1454,8 +1448,7 @@ public class stats2 : MonoBehaviour
             if (!inrefresh)
             {
 
-                int a = System.Environment.TickCount;
-                if (a - pleaserefreshtime > 1000)
+                if (System.Environment.TickCount - pleaserefreshtime > 1000)
                 {
                     pleaserefresh = false;
                     
