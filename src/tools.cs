@@ -245,10 +245,10 @@ public class tools : MonoBehaviour
                             string s2 = cloud.p_reserves[j].origin.Substring(0, l);
                             if (cloud.p_reserves[i].refunded=="" && cloud.p_reserves[j].refunded == "" && l > 0 && s1 == s2 && cloud.p_reserves[i].types == cloud.p_reserves[j].types && cloud.p_reserves[i].showid == cloud.p_reserves[j].showid)
                             {
-                                int showid = cloud.getshowposfromid(cloud.p_reserves[i].showid);
-                                if (showid >= 0)
+                                int showpos = cloud.getshowposfromid(cloud.p_reserves[i].showid);
+                                if (showpos >= 0)
                                 {
-                                    results.text += "\n<color=#ff0000ff>Doublon trouvé (" + cloud.p_reserves[i].id.ToString() + "," + cloud.p_reserves[j].id.ToString() + ") : " + cloud.p_reserves[i].firstname + " " + cloud.p_reserves[i].lastname + " " + fullshowname(showid) + " [" + cloud.p_reserves[i].origin + "]</color>";
+                                    results.text += "\n<color=#ff0000ff>Doublon trouvé (" + cloud.p_reserves[i].id.ToString() + "," + cloud.p_reserves[j].id.ToString() + ") : " + cloud.p_reserves[i].firstname + " " + cloud.p_reserves[i].lastname + " " + fullshowname(showpos) + " [" + cloud.p_reserves[i].origin + "]</color>";
                                     ndbl++;
                                     break;
                                 }
@@ -303,16 +303,16 @@ public class tools : MonoBehaviour
                     int pos = cloud.getshowposfromid(id);
                     if (pos >= 0 && pos < cloud.p_shows.Count)
                     {
-                        string[] p1 = cloud.p_shows[pos].prices.Split(';');
-                        string[] t1 = cloud.p_reserves[i].types.Split(';');
-                        for (int t = 0; t < t1.Length; t++)
+                        string[] tarifs = cloud.p_shows[pos].prices.Split(';');
+                        string[] types = cloud.p_reserves[i].types.Split(';');
+                        for (int t = 0; t < types.Length; t++)
                         {
-                            int p = -1;
-                            if (!int.TryParse(t1[t], out p) && cloud.p_reserves[i].types != "")
-                                p = -1;
-                            if (p < 0 || p >= p1.Length)
+                            int tarif = -1;
+                            if (!int.TryParse(types[t], out tarif) && cloud.p_reserves[i].types != "")
+                                tarif = -1;
+                            if (tarif < 0 || tarif >= tarifs.Length)
                             {
-                                results.text += "<color=#ff0000ff>Erreur de référence au tarif #" + p.ToString() + "pour le spectacle:" + id.ToString() + " id resa:" + cloud.p_reserves[i].id.ToString() + "</color>\r\n";
+                                results.text += "<color=#ff0000ff>Erreur de référence au tarif #" + tarif.ToString() + "pour le spectacle:" + id.ToString() + " id resa:" + cloud.p_reserves[i].id.ToString() + "</color>\r\n";
                                 nerr++;
                             }
                         }
@@ -348,9 +348,7 @@ public class tools : MonoBehaviour
                                 }
                                 if (cloud.p_shows[i].dt == cloud.p_shows[j].dt && cloud.p_shows[i].room == cloud.p_shows[j].room)
                                 {
-                                    int ii = cloud.p_shows[i].id;
-                                    int jj = cloud.p_shows[j].id;
-                                    results.text += "<color=#ff0000ff>Doublon trouvé [" + cloud.p_shows[i].showname + "] [" + cloud.p_shows[i].dt.ToString() + "]: spectacles:" + ii.ToString() + " et " + jj.ToString() + "</color>\r\n";
+                                    results.text += "<color=#ff0000ff>Doublon trouvé [" + cloud.p_shows[i].showname + "] [" + cloud.p_shows[i].dt.ToString() + "]: spectacles:" + cloud.p_shows[i].id.ToString() + " et " + cloud.p_shows[j].id.ToString() + "</color>\r\n";
                                     nerrd++;
                                 }
                             }
