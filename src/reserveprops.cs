@@ -154,9 +154,8 @@ public class reserveprops : MonoBehaviour
 
 		if (Screen.orientation == ScreenOrientation.Portrait || Screen.orientation == ScreenOrientation.PortraitUpsideDown)
 		{
-			Vector2 aue = tz.getcanvasxetents(cs.gameObject.GetComponent<Canvas>());
-			cse = new Vector2(aue.x, aue.y);
-			cs.referenceResolution = new Vector2(cse.x, cse.y);
+			cse = tz.getcanvasextents(cs.gameObject.GetComponent<Canvas>());
+			cs.referenceResolution = cse;
 			rtname.SetRight(cse.x / 2 + 10);
 			rtemail.SetRight(cse.x / 2 + 10);
 			rtfirstname.SetLeft(cse.x / 2);
@@ -166,8 +165,8 @@ public class reserveprops : MonoBehaviour
 		}
 		else
 		{
-			Vector2 aue = tz.getcanvasxetents(cs.gameObject.GetComponent<Canvas>());
-			cse = new Vector2(aue.x / 2, aue.y);
+			Vector2 extents = tz.getcanvasextents(cs.gameObject.GetComponent<Canvas>());
+			cse = new Vector2(extents.x / 2, extents.y);
 			cs.referenceResolution = new Vector2(cse.x * 2, cse.y);
 			rtname.SetRight((cse.x * 2) / 2 + 10);
 			rtemail.SetRight((cse.x * 2) / 2 + 10);
@@ -191,10 +190,10 @@ public class reserveprops : MonoBehaviour
 		{
 			if (rirs[i].gameObject.activeSelf)
 			{
-				uint vv = 0;
-				uint.TryParse(rirs[i].ifnumber.text, out vv);
-				numberofitems += vv;
-				sum += rirs[i].price * vv;
+				uint count = 0;
+				uint.TryParse(rirs[i].ifnumber.text, out count);
+				numberofitems += count;
+				sum += rirs[i].price * count;
 			}
 		}
 

@@ -29,8 +29,7 @@ public class reseveitemref : MonoBehaviour
 	public void oninc()
 	{
 		uint i = 0;
-		string txt = ifnumber.text;
-		uint.TryParse(txt, out i);
+		uint.TryParse(ifnumber.text, out i);
 		if (i<maxnumber)
 		{
 			i = i+1;
@@ -41,8 +40,7 @@ public class reseveitemref : MonoBehaviour
 	public void ondec()
 	{
 		uint i = 0;
-		string txt = ifnumber.text;
-		uint.TryParse(txt, out i);
+		uint.TryParse(ifnumber.text, out i);
 		if (i>0)
 		{
 			i = i - 1;
@@ -55,8 +53,7 @@ public class reseveitemref : MonoBehaviour
 
 
 		uint i = 0;
-		string txt = ifnumber.text;
-		uint.TryParse(txt, out i);
+		uint.TryParse(ifnumber.text, out i);
 		if (i>=maxnumber)
 		{
 			ifnumber.text = maxnumber.ToString();

@@ -30,7 +30,6 @@ public class tvaitemref : MonoBehaviour
 
     public void onvalchange()
     {
-        string s = ifatva.text;
-        tl.valchange(pos,s);
+        tl.valchange(pos, ifatva.text);
     }
 }

@@ -34,8 +34,7 @@ public class tvaslist : MonoBehaviour
         {
             List<string> li = s.ToList();
             li[pos] = v + li[pos].Substring(li[pos].Split(':')[0].Length);
-            s = li.ToArray();
-            string s2 = string.Join(';', s);
+            string s2 = string.Join(';', li);
             if (saves != s2)
             {
                 saves = s2;
@@ -60,8 +59,7 @@ public class tvaslist : MonoBehaviour
         {
             List<string> li = s.ToList();
             li.RemoveAt(pos);
-            s = li.ToArray();
-            saves=string.Join(';',s);
+            saves=string.Join(';',li);
             publishtvas(saves);
         }
     }

@@ -129,15 +129,14 @@ public class userprops : MonoBehaviour
         }
         if (Screen.orientation == ScreenOrientation.Portrait || Screen.orientation == ScreenOrientation.PortraitUpsideDown)
         {
-            Vector2 k = tz.getcanvasxetents(cs.gameObject.GetComponent<Canvas>());
-            cse = new Vector2(k.x, k.y);
-            cs.referenceResolution = new Vector2(cse.x, cse.y);
+            cse = tz.getcanvasextents(cs.gameObject.GetComponent<Canvas>());
+            cs.referenceResolution = cse;
 
         }
         else
         {
-            Vector2 k = tz.getcanvasxetents(cs.gameObject.GetComponent<Canvas>());
-            cse = new Vector2(k.x / 2, k.y);
+            Vector2 extents = tz.getcanvasextents(cs.gameObject.GetComponent<Canvas>());
+            cse = new Vector2(extents.x / 2, extents.y);
             cs.referenceResolution = new Vector2(cse.x * 2, cse.y);
         }
 
