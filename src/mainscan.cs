@@ -380,7 +380,7 @@ public class mainscan : MonoBehaviour
             if (fstypes.Length > rang)
             {
                 int type = -1;
-                if (int.TryParse(fstypes[(int)rang], out type))
+                if (int.TryParse(fstypes[rang], out type))
                 {
                     string[] fsprices = cloud.p_shows[currentshowpos].prices.Split(';');
                     if (fsprices.Length > type)

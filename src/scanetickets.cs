@@ -701,7 +701,7 @@ public class scanetickets : MonoBehaviour {
             if (types.Length > rang)
             {
                 int tarifid = -1;
-                if (int.TryParse(types[(int)rang], out tarifid))
+                if (int.TryParse(types[rang], out tarifid))
                 {
                     string[] tarifs = RP.cloud.p_shows[showpos].prices.Split(';');
                     if (tarifs.Length > tarifid)
